@@ -1,0 +1,3 @@
+namespace SecureVault.Shared {
+    public class Resource : _Microsoft.Android.Resource.Designer.Resource { }
+}

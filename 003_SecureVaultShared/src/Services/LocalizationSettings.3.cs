@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace SecureVault.Shared.Services;
+
+public static partial class LocalizationSettings
+{
+    private sealed class LanguageSetting
+    {
+        private string? language;
+
+        /// <summary>
+        /// The JSON key is "Lang"; the property name itself never reaches the serialized form.
+        /// </summary>
+        [JsonPropertyName("Lang")]
+        public string? Language2
+        {
+            get => language;
+            set => language = value;
+        }
+    }
+}
