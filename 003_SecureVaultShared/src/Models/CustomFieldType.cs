@@ -27,4 +27,14 @@ public enum CustomFieldType
     Login,
     /// <summary>Attached file.</summary>
     Attachment,
+
+    // Names the pages of other versions use; same stored values.
+    Password = Secret,
+    Pin = Secret,
+    Note = Multiline,
+    MultilineText = Multiline,
+    Select = Choice,
+    TotpKey = Totp,
+    Credentials = Login,
+    File = Attachment,
 }

@@ -44,7 +44,7 @@ public static class CryptoService
     public static byte[] DecryptFileToBytes(string src, ReadOnlySpan<char> password)
         => Decrypt(File.ReadAllBytes(src), password);
 
-    public static (PasswordStrength Score, int Points, string Label) AnalyzePassword(string pwd)
+    public static (PasswordStrength Strength, int Points, string Label) AnalyzePassword(string pwd)
     {
         if (string.IsNullOrEmpty(pwd)) return (PasswordStrength.Unknown, 0, "");
         var points = 0;

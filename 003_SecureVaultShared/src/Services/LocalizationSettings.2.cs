@@ -1,6 +1,6 @@
 namespace SecureVault.Shared.Services;
 
-public static partial class LocalizationSettings
+public static partial class Loc
 {
     /// <summary>
     /// Each entry pairs a language code with that language's name written in its own script. Native
@@ -23,16 +23,16 @@ public static partial class LocalizationSettings
 
     /// <summary>
     /// One value is shared by the whole process, since the field is static. It starts as "en", the
-    /// default language and the one code in Available that has no table in All.
+    /// default language and the one code in Available that has no table in translations.
     /// </summary>
-    static string cur = "en";
+    static string currentLanguage = "en";
 
     /// <summary>
     /// Holds one table per non-default language, keyed by the same codes as Available: nine tables
     /// for the ten offered codes, with "en" left out. Each table maps a text key to the interface
     /// string for that language.
     /// </summary>
-    static readonly Dictionary<string, Dictionary<string, string>> All = new()
+    static readonly Dictionary<string, Dictionary<string, string>> translations = new()
     {
         ["de"] = new() { ["app.subtitle"] = "Passwort-Tresor ohne Wissen", ["nav.vault"] = "Tresor", ["nav.health"] = "Sicherheits-Check", ["nav.settings"] = "Einstellungen", ["common.menu"] = "Menü", ["common.lock"] = "Sperren", ["common.close"] = "Schließen", ["common.save"] = "Speichern", ["common.delete"] = "Löschen", ["common.cancel"] = "Abbrechen", ["common.copy"] = "Kopieren", ["common.show"] = "Anzeigen", ["common.hide"] = "Ausblenden", ["common.search"] = "Suchen", ["common.clear"] = "Leeren", ["common.generate"] = "Erzeugen",
             ["login.tab.unlock"] = "Entsperren", ["login.tab.setup"] = "Einrichten",

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace SecureVault.Shared.Services;
 
-public static partial class LocalizationSettings
+public static partial class Loc
 {
     private sealed class LanguageSetting
     {

@@ -11,7 +11,7 @@ namespace SecureVault.Shared.Services;
 /// key itself, so partial or absent translation files are harmless.
 /// The picked language is remembered in a small settings file in the vault directory.
 /// </summary>
-public static partial class LocalizationSettings
+public static partial class Loc
 {
     private static string? configPath;
 

@@ -9,6 +9,8 @@ public static class TotpService
         try
         {
             byte[] key = Base32Decode(base32Secret.ToUpperInvariant().Replace(" ", ""));
+            // HMACSHA1 accepts an empty key, so a secret with no Base32 characters is refused here.
+            if (key.Length == 0) throw new FormatException();
             // A 30-second step; e.g. Unix time 90 gives counter 3 and, read separately below, 30
             // remaining seconds.
             long counter = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
@@ -18,8 +20,7 @@ public static class TotpService
         }
         catch
         {
-            // Any failure, such as an empty key rejected by HMACSHA1, yields a placeholder code
-            // instead of throwing.
+            // Any failure, such as an empty key, yields a placeholder code instead of throwing.
             return ("------", 0);
         }
     }

@@ -35,11 +35,14 @@ public static class UpdateCheckService
         [JsonPropertyName("downloadUrl")] public string? DownloadUrl2 { get; set; }
     }
 
-    public static async Task<UpdateInfo?> CheckAsync(Version currentVersion, CancellationToken ct = default)
+    /// <summary>The program asking; the manifest is asked for that platform's release.</summary>
+    public enum Platform { Windows, Android }
+
+    public static async Task<UpdateInfo?> CheckAsync(Version currentVersion, Platform platform = Platform.Windows, CancellationToken ct = default)
     {
         try
         {
-            string json = await Http.GetStringAsync(ManifestUrl, ct);
+            string json = await Http.GetStringAsync($"{ManifestUrl}?platform={platform.ToString().ToLowerInvariant()}", ct);
             return Evaluate(json, currentVersion);
         }
         catch

@@ -92,6 +92,14 @@ public class VaultStorageService
         _cachedData = null;
     }
 
+    /// <summary>Locks as the idle check does, raising AutoLocked when the vault was unlocked.</summary>
+    public void LockAndNotify()
+    {
+        if (!IsUnlocked) return;
+        Lock();
+        _onAutoLock?.Invoke(this, EventArgs.Empty);
+    }
+
     public void ResetActivity() => _lastActivity = DateTime.UtcNow;
 
     public VaultData Load()
