@@ -106,7 +106,7 @@ namespace SecureVault.WPF.Views
             {
                 bool success;
                 if (_isRegisterMode)
-                    success = await App.License.RegisterAsync(email, pass, displayName: null, activationToken: null);
+                    success = await App.License.RegisterAsync(email, pass);
                 else
                     success = await App.License.LoginAsync(email, pass);
 
