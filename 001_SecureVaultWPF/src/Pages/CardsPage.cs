@@ -50,7 +50,7 @@ public class CardsPage : Page
         var lblNum = new FrameworkElementFactory(typeof(TextBlock));
         // Only the bound display text passes through the converter; the CardNumber value itself is
         // untouched.
-        lblNum.SetBinding(TextBlock.TextProperty, new Binding("CardNumber") { Converter = new CardMaskConverter() });
+        lblNum.SetBinding(TextBlock.TextProperty, new Binding("CardNumber") { Converter = new CardNumberMaskConverter() });
         lblNum.SetValue(TextBlock.FontSizeProperty, 11.0);
         lblNum.SetResourceReference(TextBlock.ForegroundProperty, "TextSec");
         lblNum.SetValue(MarginProperty, new Thickness(0, 2, 0, 0));

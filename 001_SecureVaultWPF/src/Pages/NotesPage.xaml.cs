@@ -262,7 +262,7 @@ public partial class NotesPage : System.Windows.Controls.Page
         if (_current is null) return;
         if (!Services.ThemedDialog.Confirm(System.Windows.Window.GetWindow(this),
                 Loc.T("Zmazať poznámku „{0}“? Nedá sa vrátiť späť.", _current.Title),
-                Loc.T("Zmazať"), null, destructive: true)) return;
+                Loc.T("Zmazať"), null, danger: true)) return;
         var data = App.Vault.Load();
         data.Notes.RemoveAll(n => n.Id == _current.Id);
         // Besides removing the note, its Id is recorded in Deletions so the removal stays tracked.
