@@ -91,7 +91,11 @@ public class CryptoAndFormatsTests
     [Fact]
     public void LoginValue_RoundTripsAndReadsPlainText()
     {
-        Assert.Equal(("alice", "p / w"), LoginValue.Parse(LoginValue.Pack("alice", "p / w")));
+        Assert.Equal(("alice", "p / w\n"), LoginValue.Parse(LoginValue.Pack("alice", "p / w\n")));
+        // Editors trim what they store; a login with no user name must survive that.
+        Assert.Equal(("", "pw"), LoginValue.Parse(LoginValue.Pack("", "pw").Trim()));
+        Assert.Equal("", LoginValue.Pack("", ""));
         Assert.Equal(("just a name", ""), LoginValue.Parse("just a name"));
+        Assert.Equal(("{not json", ""), LoginValue.Parse("{not json"));
     }
 }
