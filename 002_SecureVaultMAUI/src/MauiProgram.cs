@@ -52,7 +52,7 @@ public static class MauiProgram
     /// Views that are not an EditText are left untouched, so handlers whose platform view has
     /// another type pass through without change.
     /// </summary>
-    internal static void SvNoUnderline(Android.Views.View? platformView)
+    internal static void SvNoUnderline(object? platformView)
     {
         if (platformView is not Android.Widget.EditText et) return;
         // A transparent tint removes the hairline; horizontal padding is dropped.

@@ -30,7 +30,7 @@ public class StrToStrColor : IValueConverter
             ? s switch {
                 SecureVault.Shared.Models.PasswordStrength.VeryWeak   => Theme.Red,
                 SecureVault.Shared.Models.PasswordStrength.Weak       => Theme.Orange,
-                SecureVault.Shared.Models.PasswordStrength.Medium     => Theme.Yellow,
+                SecureVault.Shared.Models.PasswordStrength.Fair       => Theme.Yellow,
                 SecureVault.Shared.Models.PasswordStrength.Strong     => Theme.Green,
                 SecureVault.Shared.Models.PasswordStrength.VeryStrong => Theme.GreenStrong,
                 _ => Theme.TextMuted }

@@ -94,9 +94,9 @@ public class PasswordDetailPage : ContentPage
     {
         var (s,_,l)=CryptoService.AnalyzePassword(pwd);
         _strengthLbl.Text=Loc.T(l);
-        // Each strength level gets its own colour, from red for Critical to green for Strong. Any
+        // Each strength level gets its own colour, from red for VeryWeak to green for VeryStrong. Any
         // other value falls back to a neutral grey.
-        var c=s switch{PasswordStrength.Critical=>"#F87171",PasswordStrength.Weak=>"#FB923C",PasswordStrength.Fair=>"#FBBF24",PasswordStrength.Good=>"#34D399",PasswordStrength.Strong=>"#10B981",_=>"#3D4860"};
+        var c=s switch{PasswordStrength.VeryWeak=>"#F87171",PasswordStrength.Weak=>"#FB923C",PasswordStrength.Fair=>"#FBBF24",PasswordStrength.Strong=>"#34D399",PasswordStrength.VeryStrong=>"#10B981",_=>"#3D4860"};
         _strengthLbl.TextColor=_strengthBar.Color=Color.FromArgb(c);
     }
 

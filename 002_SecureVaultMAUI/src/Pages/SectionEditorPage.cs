@@ -43,7 +43,7 @@ public class SectionEditorPage : ContentPage
         (CustomFieldType.Totp, "TOTP 2FA", "Overovací kód – generuje sa naživo"),
     };
 
-    public SectionEditorPage(Guid? sectionId)
+    public SectionEditorPage(Guid? sectionId = null)
     {
         _sectionId = sectionId;
         BackgroundColor = Theme.BgDark;

@@ -96,7 +96,7 @@ public class SettingsPage : ContentPage
         // in the callback and never read back on save.
         var langRow = SelectRow(
             Loc.T("Jazyk"),
-            Loc.Available.Select(a => (a.Tag, a.Label)).ToArray(),
+            Loc.Available.Select(a => (a.Code, a.Native)).ToArray(),
             Loc.Language,
             async tag => { Loc.SetLanguage(tag); await DisplayAlert("", Loc.T("Zmena jazyka sa prejaví po reštarte appky."), "OK"); }).Item1;
 
@@ -738,7 +738,7 @@ public class SettingsPage : ContentPage
                     Url = CsvService.Field(row, "Url", "login_uri", "url", "URL"),
                     Notes = CsvService.Field(row, "Notes", "notes", "note"),
                     TotpSecret = CsvService.Field(row, "TotpSecret", "login_totp", "totp"),
-                    Strength = CryptoService.AnalyzePassword(pwd).level
+                    Strength = CryptoService.AnalyzePassword(pwd).Strength
                 });
                 imported++;
             }
@@ -848,7 +848,7 @@ public class SettingsPage : ContentPage
         var filesInfo = info.IncludesFiles ? Loc.T("vrátane priložených súborov") : Loc.T("bez priložených súborov");
         if (!await DisplayAlert(
             Loc.T("Obnoviť zálohu?"),
-            Loc.T("Záloha z {0} ({1}).\n\nToto prepíše aktuálny trezor. Predchádzajúci trezor sa premenuje na .bak, nezmaže sa.", info.CreatedAtUtc.ToLocalTime(), filesInfo),
+            Loc.T("Záloha z {0} ({1}).\n\nToto prepíše aktuálny trezor. Predchádzajúci trezor sa premenuje na .replaced, nezmaže sa.", info.CreatedAtUtc.ToLocalTime(), filesInfo),
             Loc.T("Obnoviť"),
             Loc.T("Zrušiť")))
         {
