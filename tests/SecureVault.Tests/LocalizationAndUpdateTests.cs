@@ -2,6 +2,7 @@ using SecureVault.Shared.Services;
 
 namespace SecureVault.Tests;
 
+[Collection(ProcessWide.Name)]
 public class LocalizationAndUpdateTests
 {
     [Fact]
