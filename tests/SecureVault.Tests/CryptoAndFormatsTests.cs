@@ -98,4 +98,17 @@ public class CryptoAndFormatsTests
         Assert.Equal(("just a name", ""), LoginValue.Parse("just a name"));
         Assert.Equal(("{not json", ""), LoginValue.Parse("{not json"));
     }
+
+    [Fact]
+    public void SectionTemplates_BuildWhatTheyList()
+    {
+        foreach (var t in CustomSectionTemplates.All)
+        {
+            var sec = CustomSectionTemplates.Build(t.Key);
+            Assert.Equal((t.Name, t.Icon), (sec.Name, sec.Icon));
+            Assert.NotEmpty(sec.Fields);
+            Assert.Equal(sec.Fields.Count, sec.Fields.Select(f => f.Id).Distinct().Count());
+        }
+        Assert.Empty(CustomSectionTemplates.Build("unknown").Fields);
+    }
 }
