@@ -63,19 +63,7 @@ public class CustomItemEditor : UserControl
         _fav = new CheckBox { Content = Loc.T("★ Obľúbené"), IsChecked = _item?.IsFavourite == true };
         sp.Children.Add(_fav);
 
-        var btnSave = new Button { Content = Loc.T("💾  Uložiť"), Height = 36 };
-        btnSave.SetResourceReference(StyleProperty, "BtnPrimary");
-        btnSave.Click += OnSave;
-        var btnDel = new Button { Content = Loc.T("Zmazať"), Height = 36, Margin = new Thickness(0, 0, 8, 0), Visibility = _item == null ? Visibility.Collapsed : Visibility.Visible };
-        btnDel.SetResourceReference(StyleProperty, "BtnDanger");
-        btnDel.Click += OnDelete;
-        var btnCancel = new Button { Content = _item == null ? Loc.T("Zrušiť") : Loc.T("Zavrieť"), Height = 36, Margin = new Thickness(0, 0, 8, 0) };
-        btnCancel.SetResourceReference(StyleProperty, "BtnGhost");
-        btnCancel.Click += (_, _) => _host.ShowEmpty();
-        var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
-        btns.Children.Add(btnDel);
-        btns.Children.Add(btnCancel);
-        btns.Children.Add(btnSave);
+        var btns = CustomUx.EditorButtons(_item == null, OnSave, OnDelete, _host.ShowEmpty);
         sp.Children.Add(btns);
         Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(16, 14, 10, 14), Content = sp };
     }

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Diagnostics;
+using SecureVault.Shared.Services;
 using SecureVault.WPF.Controls;
 
 namespace SecureVault.WPF.Pages;
@@ -65,6 +66,27 @@ internal static class CustomUx
         if (Uri.TryCreate(raw?.Trim(), UriKind.Absolute, out var u) &&
             (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
             try { Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true }); } catch { }
+    }
+
+    /// <summary>
+    /// The editors' closing row: Delete (only for a saved entry), Cancel or Close, Save.
+    /// </summary>
+    public static StackPanel EditorButtons(bool isNew, RoutedEventHandler onSave, RoutedEventHandler onDelete, Action onCancel)
+    {
+        var save = new Button { Content = Loc.T("💾  Uložiť"), Height = 36 };
+        save.SetResourceReference(FrameworkElement.StyleProperty, "BtnPrimary");
+        save.Click += onSave;
+        var del = new Button { Content = Loc.T("Zmazať"), Height = 36, Margin = new(0, 0, 8, 0), Visibility = isNew ? Visibility.Collapsed : Visibility.Visible };
+        del.SetResourceReference(FrameworkElement.StyleProperty, "BtnDanger");
+        del.Click += onDelete;
+        var cancel = new Button { Content = isNew ? Loc.T("Zrušiť") : Loc.T("Zavrieť"), Height = 36, Margin = new(0, 0, 8, 0) };
+        cancel.SetResourceReference(FrameworkElement.StyleProperty, "BtnGhost");
+        cancel.Click += (_, _) => onCancel();
+        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new(0, 16, 0, 0) };
+        row.Children.Add(del);
+        row.Children.Add(cancel);
+        row.Children.Add(save);
+        return row;
     }
 
     public static PlaceholderTextBox AutoGrowBox(string placeholder = "", int minLines = 3, int maxLines = 100)

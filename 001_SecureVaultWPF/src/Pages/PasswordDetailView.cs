@@ -77,19 +77,7 @@ public class PasswordDetailView : UserControl
         breach.SetResourceReference(StyleProperty, "BtnGhost");
         breach.Click += OnCheckBreach;
 
-        var btnSave = new Button { Content = Loc.T("💾  Uložiť"), Height = 36 };
-        btnSave.SetResourceReference(StyleProperty, "BtnPrimary");
-        btnSave.Click += OnSave;
-        var btnDel = new Button { Content = Loc.T("Zmazať"), Height = 36, Margin = new Thickness(0, 0, 8, 0), Visibility = _entry == null ? Visibility.Collapsed : Visibility.Visible };
-        btnDel.SetResourceReference(StyleProperty, "BtnDanger");
-        btnDel.Click += OnDelete;
-        var btnCancel = new Button { Content = _entry == null ? Loc.T("Zrušiť") : Loc.T("Zavrieť"), Height = 36, Margin = new Thickness(0, 0, 8, 0) };
-        btnCancel.SetResourceReference(StyleProperty, "BtnGhost");
-        btnCancel.Click += (_, _) => _host.ShowEmpty();
-        var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
-        btns.Children.Add(btnDel);
-        btns.Children.Add(btnCancel);
-        btns.Children.Add(btnSave);
+        var btns = CustomUx.EditorButtons(_entry == null, OnSave, OnDelete, _host.ShowEmpty);
 
         var sp = new StackPanel { Margin = new Thickness(4) };
         void L(string label, UIElement el) { sp.Children.Add(CustomUx.Muted(label)); sp.Children.Add(el); sp.Children.Add(new Border { Height = 10 }); }
