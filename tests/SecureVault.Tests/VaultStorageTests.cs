@@ -177,4 +177,36 @@ public class VaultStorageTests
         Assert.True(File.Exists(newOrphan));
         Assert.True(File.Exists(blob));
     }
+
+    [Fact]
+    public async Task DeleteCustomSection_WipesItsItemsFiles_AndRecordsEachDeletion()
+    {
+        using var dir = new TempDir();
+        var vault = new VaultStorageService(dir.Path);
+        vault.Unlock("master-pass-1");
+        var field = new CustomFieldDef { Label = "Scan", Type = CustomFieldType.Attachment };
+        var section = new CustomSection { Name = "Servers", Fields = { field } };
+        FileEntry Blob(string name)
+        {
+            File.WriteAllText(Path.Combine(vault.FilesDirectory, name), "x");
+            return new FileEntry { OriginalName = name, StoredName = name };
+        }
+        FileEntry attached = Blob("a.svenc"), inField = Blob("b.svenc"), other = Blob("c.svenc");
+        var item = new CustomItem { SectionId = section.Id, AttachmentIds = { attached.Id }, Values = { [field.Id.ToString("N")] = inField.Id.ToString("N") } };
+        var data = vault.Load();
+        data.CustomSections.Add(section);
+        data.CustomItems.Add(item);
+        data.Files.AddRange(new[] { attached, inField, other });
+        vault.Save(data);
+
+        await vault.DeleteCustomSectionAsync(section.Id);
+
+        data = vault.Load();
+        Assert.Empty(data.CustomSections);
+        Assert.Empty(data.CustomItems);
+        Assert.Equal(other.Id, Assert.Single(data.Files).Id);
+        Assert.Equal(new[] { "c.svenc" }, Directory.GetFiles(vault.FilesDirectory).Select(Path.GetFileName));
+        Assert.Equal(new[] { attached.Id, inField.Id, item.Id, section.Id }.OrderBy(g => g), data.Deletions.Select(d => d.EntryId).OrderBy(g => g));
+        Assert.Equal("CustomSectionDeleted", data.AuditLog[^1].Action);
+    }
 }

@@ -74,52 +74,9 @@ internal static class CsOps
 {
     /// <summary>Mutate-only variant of Custom Sections' PurgeItem - for when the caller
     /// owns the VaultData load/save and does its own refresh (login-bundle file attachments).</summary>
-    public static void PurgeItem(VaultData data, Guid itemId)
-    {
-        var it = data.CustomItems.FirstOrDefault(i => i.Id == itemId);
-        if (it == null) return;
-        // The list is copied so file ids taken from field values can be added without altering the
-        // item.
-        var fileIds = new List<Guid>(it.AttachmentIds);
-        var sec = data.CustomSections.FirstOrDefault(s => s.Id == it.SectionId);
-        // File-type fields store a file id as a 32-digit "N" string keyed by the field's "N" id;
-        // other formats are skipped.
-        if (sec != null) foreach (var f in sec.Fields.Where(f => f.Type == CustomFieldType.File))
-            if (it.Values.TryGetValue(f.Id.ToString("N"), out var v) && Guid.TryParseExact(v, "N", out var g)) fileIds.Add(g);
-        // Distinct stops an id that is both an attachment and a field value from being processed
-        // twice.
-        foreach (var fid in fileIds.Distinct())
-        {
-            var f = data.Files.FirstOrDefault(x => x.Id == fid);
-            if (f != null)
-            {
-                // A failed wipe on disk does not block removing the file record.
-                try { SecureDelete.Wipe(Path.Combine(App.Vault.FilesDirectory, f.StoredName)); } catch { }
-                data.Files.RemoveAll(x => x.Id == fid);
-            }
-            // A deletion record is added even when no file record matched the id.
-            data.Deletions.Add(new DeletionRecord { EntryId = fid });
-        }
-        // The item's own removal and deletion record come after its files, and nothing is saved
-        // here.
-        data.CustomItems.RemoveAll(i => i.Id == itemId);
-        data.Deletions.Add(new DeletionRecord { EntryId = itemId });
-    }
+    public static void PurgeItem(VaultData data, Guid itemId) => App.Vault.PurgeCustomItem(data, itemId);
 
-    public static async Task DeleteSectionAsync(Guid sectionId)
-    {
-        var data = App.Vault.Load();
-        var sec = data.CustomSections.FirstOrDefault(x => x.Id == sectionId);
-        if (sec == null) return;
-        // ToList snapshots the matches because PurgeItem removes from CustomItems while the loop
-        // runs.
-        foreach (var it in data.CustomItems.Where(i => i.SectionId == sectionId).ToList()) PurgeItem(data, it.Id);
-        data.CustomSections.RemoveAll(x => x.Id == sectionId);
-        data.Deletions.Add(new DeletionRecord { EntryId = sectionId });
-        App.Vault.Log(data, "CustomSectionDeleted", sec.Name);
-        // A single save covers every item, file and section removal, plus the log entry.
-        await App.Vault.SaveAsync(data);
-    }
+    public static Task DeleteSectionAsync(Guid sectionId) => App.Vault.DeleteCustomSectionAsync(sectionId);
 }
 
 /// <summary>One-line subtitle preview for a custom item row (first non-empty value).</summary>

@@ -223,6 +223,58 @@ public class VaultStorageService
     }
 
     /// <summary>
+    /// Removes a custom item with the vault files it holds (attachments and attachment-field
+    /// values): wipes them, drops their records and records every deletion. The caller saves.
+    /// </summary>
+    public void PurgeCustomItem(VaultData data, Guid itemId)
+    {
+        var it = data.CustomItems.FirstOrDefault(i => i.Id == itemId);
+        if (it == null) return;
+        // The list is copied so file ids taken from field values can be added without altering the
+        // item.
+        var fileIds = new List<Guid>(it.AttachmentIds);
+        var sec = data.CustomSections.FirstOrDefault(s => s.Id == it.SectionId);
+        // File-type fields store a file id as a 32-digit "N" string keyed by the field's "N" id;
+        // other formats are skipped.
+        if (sec != null) foreach (var f in sec.Fields.Where(f => f.Type == CustomFieldType.Attachment))
+            if (it.Values.TryGetValue(f.Id.ToString("N"), out var v) && Guid.TryParseExact(v, "N", out var g)) fileIds.Add(g);
+        // Distinct stops an id that is both an attachment and a field value from being processed
+        // twice.
+        foreach (var fid in fileIds.Distinct())
+        {
+            var f = data.Files.FirstOrDefault(x => x.Id == fid);
+            if (f != null)
+            {
+                // A failed wipe on disk does not block removing the file record.
+                try { SecureDelete.Wipe(Path.Combine(FilesDirectory, f.StoredName)); } catch { }
+                data.Files.RemoveAll(x => x.Id == fid);
+            }
+            // A deletion record is added even when no file record matched the id.
+            data.Deletions.Add(new DeletionRecord { EntryId = fid });
+        }
+        // The item's own removal and deletion record come after its files, and nothing is saved
+        // here.
+        data.CustomItems.RemoveAll(i => i.Id == itemId);
+        data.Deletions.Add(new DeletionRecord { EntryId = itemId });
+    }
+
+    /// <summary>A custom section, its items and their files go in one save.</summary>
+    public async Task DeleteCustomSectionAsync(Guid sectionId)
+    {
+        var data = Load();
+        var sec = data.CustomSections.FirstOrDefault(x => x.Id == sectionId);
+        if (sec == null) return;
+        // ToList snapshots the matches because PurgeCustomItem removes from CustomItems while the loop
+        // runs.
+        foreach (var it in data.CustomItems.Where(i => i.SectionId == sectionId).ToList()) PurgeCustomItem(data, it.Id);
+        data.CustomSections.RemoveAll(x => x.Id == sectionId);
+        data.Deletions.Add(new DeletionRecord { EntryId = sectionId });
+        Log(data, "CustomSectionDeleted", sec.Name);
+        // A single save covers every item, file and section removal, plus the log entry.
+        await SaveAsync(data);
+    }
+
+    /// <summary>
     /// The password is swapped under the gate and the vault re-saved with it; if the save throws,
     /// the old password is restored so the key in memory still matches the file.
     /// </summary>
