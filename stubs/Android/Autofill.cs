@@ -153,30 +153,22 @@ namespace Android.Service.Autofill
     {
         public IReadOnlyList<Dataset> Datasets { get; private init; } = [];
         public SaveInfo? SaveInfo { get; private init; }
-        public AutofillId[]? AuthenticationIds { get; private init; }
         public IntentSender? Authentication { get; private init; }
-        public RemoteViews? AuthenticationPresentation { get; private init; }
 
         public sealed class Builder : Java.Lang.Object
         {
             private readonly List<Dataset> _datasets = new();
             private SaveInfo? _saveInfo;
-            private AutofillId[]? _authIds;
             private IntentSender? _auth;
-            private RemoteViews? _presentation;
 
             public Builder AddDataset(Dataset? dataset) { if (dataset != null) _datasets.Add(dataset); return this; }
             public Builder SetSaveInfo(SaveInfo saveInfo) { _saveInfo = saveInfo; return this; }
             public Builder SetAuthentication(AutofillId[] ids, IntentSender? authentication, RemoteViews? presentation)
             {
-                _authIds = ids; _auth = authentication; _presentation = presentation;
+                _auth = authentication;
                 return this;
             }
-            public FillResponse? Build() => new()
-            {
-                Datasets = _datasets.ToList(), SaveInfo = _saveInfo, AuthenticationIds = _authIds,
-                Authentication = _auth, AuthenticationPresentation = _presentation,
-            };
+            public FillResponse? Build() => new() { Datasets = _datasets.ToList(), SaveInfo = _saveInfo, Authentication = _auth };
         }
     }
 }

@@ -19,8 +19,6 @@ namespace Android.OS
 
     public sealed class CancellationSignal : Java.Lang.Object
     {
-        public bool IsCanceled { get; private set; }
-        public void Cancel() => IsCanceled = true;
     }
 
     public enum BuildVersionCodes { O = 26, OMr1 = 27, P = 28, Q = 29, R = 30, S = 31, SV2 = 32, Tiramisu = 33, UpsideDownCake = 34 }
@@ -77,8 +75,7 @@ namespace Android.Content.Res
 {
     public sealed class ColorStateList : Java.Lang.Object
     {
-        public Android.Graphics.Color DefaultColor { get; private init; }
-        public static ColorStateList ValueOf(Android.Graphics.Color color) => new() { DefaultColor = color };
+        public static ColorStateList ValueOf(Android.Graphics.Color color) => new();
     }
 
     public sealed class Resources : Java.Lang.Object
@@ -204,12 +201,11 @@ namespace Android.App
 
     public sealed class PendingIntent : Java.Lang.Object
     {
-        public int RequestCode { get; }
         public IntentSender? IntentSender { get; }
-        private PendingIntent(int requestCode, Intent intent) { RequestCode = requestCode; IntentSender = new IntentSender(intent); }
+        private PendingIntent(Intent intent) => IntentSender = new IntentSender(intent);
 
         public static PendingIntent? GetActivity(Context? context, int requestCode, Intent? intent, PendingIntentFlags flags) =>
-            intent == null ? null : new PendingIntent(requestCode, intent);
+            intent == null ? null : new PendingIntent(intent);
     }
 
     /// <summary>The application object; Context is the process-wide application context.</summary>
@@ -239,7 +235,6 @@ namespace Android.App
 
         public Intent? Intent { get; set; } = new();
         public Android.Views.Window? Window { get; } = new();
-        public int ContentLayoutId { get; private set; }
         public bool IsFinishing { get; private set; }
         public Result ResultCode { get; private set; } = Result.Canceled;
         public Intent? ResultData { get; private set; }
@@ -249,7 +244,7 @@ namespace Android.App
         /// <summary>Runs OnCreate as the platform does when the activity starts.</summary>
         public void Create(Android.OS.Bundle? savedInstanceState = null) => OnCreate(savedInstanceState);
 
-        public void SetContentView(int layoutResId) => ContentLayoutId = layoutResId;
+        public void SetContentView(int layoutResId) { }
 
         public T? FindViewById<T>(int id) where T : Android.Views.View => _content.FindViewById<T>(id);
 

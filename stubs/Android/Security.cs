@@ -26,24 +26,20 @@ namespace Android.Security.Keystore
     {
         public string KeystoreAlias { get; private init; } = "";
         public int KeySize { get; private init; } = 256;
-        public KeyStorePurpose Purposes { get; private init; }
-        public bool IsUserAuthenticationRequired { get; private init; }
 
         public sealed class Builder : Java.Lang.Object
         {
             private readonly string _alias;
-            private readonly KeyStorePurpose _purposes;
             private int _size = 256;
-            private bool _auth;
 
-            public Builder(string keystoreAlias, KeyStorePurpose purposes) { _alias = keystoreAlias; _purposes = purposes; }
+            public Builder(string keystoreAlias, KeyStorePurpose purposes) => _alias = keystoreAlias;
             public Builder SetBlockModes(params string[] blockModes) => this;
             public Builder SetEncryptionPaddings(params string[] paddings) => this;
             public Builder SetKeySize(int keySize) { _size = keySize; return this; }
-            public Builder SetUserAuthenticationRequired(bool required) { _auth = required; return this; }
+            public Builder SetUserAuthenticationRequired(bool required) => this;
             public Builder SetUserAuthenticationParameters(int timeout, KeyPropertiesAuthType type) => this;
             public Builder SetInvalidatedByBiometricEnrollment(bool invalidate) => this;
-            public KeyGenParameterSpec Build() => new() { KeystoreAlias = _alias, KeySize = _size, Purposes = _purposes, IsUserAuthenticationRequired = _auth };
+            public KeyGenParameterSpec Build() => new() { KeystoreAlias = _alias, KeySize = _size };
         }
     }
 }
@@ -126,21 +122,14 @@ namespace AndroidX.Biometric
 
         public sealed class PromptInfo : Java.Lang.Object
         {
-            public string? Title { get; private init; }
-            public string? Subtitle { get; private init; }
-            public int AllowedAuthenticators { get; private init; }
-            public string? NegativeButtonText { get; private init; }
-
             public sealed class Builder : Java.Lang.Object
             {
-                private string? _title, _subtitle, _negative;
-                private int _auth;
-                public Builder SetTitle(string title) { _title = title; return this; }
-                public Builder SetSubtitle(string? subtitle) { _subtitle = subtitle; return this; }
-                public Builder SetAllowedAuthenticators(int authenticators) { _auth = authenticators; return this; }
+                public Builder SetTitle(string title) => this;
+                public Builder SetSubtitle(string? subtitle) => this;
+                public Builder SetAllowedAuthenticators(int authenticators) => this;
                 public Builder SetConfirmationRequired(bool required) => this;
-                public Builder SetNegativeButtonText(string text) { _negative = text; return this; }
-                public PromptInfo Build() => new() { Title = _title, Subtitle = _subtitle, AllowedAuthenticators = _auth, NegativeButtonText = _negative };
+                public Builder SetNegativeButtonText(string text) => this;
+                public PromptInfo Build() => new();
             }
         }
     }

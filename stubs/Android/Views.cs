@@ -42,22 +42,18 @@ namespace Android.Views
 
         public ViewStates Visibility { get; set; }
         public bool Enabled { get; set; } = true;
-        public bool IsFocused { get; private set; }
-        public int PaddingLeft { get; private set; }
         public int PaddingTop { get; private set; }
-        public int PaddingRight { get; private set; }
         public int PaddingBottom { get; private set; }
         public ViewGroup.LayoutParams? LayoutParameters { get; set; } = new();
-        public int LayoutRequests { get; private set; }
 
         public event EventHandler? Click;
 
         /// <summary>Raises Click as a tap would.</summary>
         public bool PerformClick() { Click?.Invoke(this, EventArgs.Empty); return Click != null; }
 
-        public bool RequestFocus() { IsFocused = true; return true; }
-        public void RequestLayout() => LayoutRequests++;
-        public void SetPadding(int left, int top, int right, int bottom) { PaddingLeft = left; PaddingTop = top; PaddingRight = right; PaddingBottom = bottom; }
+        public bool RequestFocus() => true;
+        public void RequestLayout() { }
+        public void SetPadding(int left, int top, int right, int bottom) { PaddingTop = top; PaddingBottom = bottom; }
 
         public T? FindViewById<T>(int id) where T : View
         {
@@ -125,8 +121,7 @@ namespace Android.Widget
 
     public abstract class BaseAdapter : Java.Lang.Object
     {
-        public int DataSetChanges { get; private set; }
-        public void NotifyDataSetChanged() => DataSetChanges++;
+        public void NotifyDataSetChanged() { }
         public abstract int Count { get; }
         public abstract Java.Lang.Object? GetItem(int position);
         public abstract long GetItemId(int position);
@@ -166,12 +161,10 @@ namespace Android.Widget
     public sealed class RemoteViews : Java.Lang.Object
     {
         public string? PackageName { get; }
-        public int LayoutId { get; }
-        public Dictionary<int, string?> Texts { get; } = new();
         public Dictionary<int, ViewStates> Visibility { get; } = new();
 
-        public RemoteViews(string? packageName, int layoutId) { PackageName = packageName; LayoutId = layoutId; }
-        public void SetTextViewText(int viewId, string? text) => Texts[viewId] = text;
+        public RemoteViews(string? packageName, int layoutId) => PackageName = packageName;
+        public void SetTextViewText(int viewId, string? text) { }
         public void SetViewVisibility(int viewId, ViewStates visibility) => Visibility[viewId] = visibility;
     }
 }

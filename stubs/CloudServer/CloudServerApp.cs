@@ -54,25 +54,30 @@ public static class CloudServerApp
             }
         });
 
+        // Remote helper files are Business-only.
         app.MapGet("/api/files", (HttpRequest r, CloudStore s) =>
         {
             if (s.Authorize(r) is not { } a) return Results.Unauthorized();
-            lock (a) return Results.Ok(a.Files.Select(f => new { fileId = f.Key, sizeBytes = f.Value.Length }).ToList());
+            if (a.Tier != "Business") return Results.StatusCode(403);
+            lock (a) return Results.Ok(a.Files.Select(f => new { fileId = f.Key }).ToList());
         });
         app.MapGet("/api/files/{fileId}", (string fileId, HttpRequest r, CloudStore s) =>
         {
             if (s.Authorize(r) is not { } a) return Results.Unauthorized();
+            if (a.Tier != "Business") return Results.StatusCode(403);
             lock (a) return a.Files.TryGetValue(fileId, out var b) ? Results.Ok(new { encryptedBytes = Convert.ToBase64String(b) }) : Results.NotFound();
         });
         app.MapPut("/api/files/{fileId}", (string fileId, HttpRequest r, FileBody f, CloudStore s) =>
         {
             if (s.Authorize(r) is not { } a) return Results.Unauthorized();
+            if (a.Tier != "Business") return Results.StatusCode(403);
             lock (a) a.Files[fileId] = Convert.FromBase64String(f.EncryptedBytes);
             return Results.Ok();
         });
         app.MapDelete("/api/files/{fileId}", (string fileId, HttpRequest r, CloudStore s) =>
         {
             if (s.Authorize(r) is not { } a) return Results.Unauthorized();
+            if (a.Tier != "Business") return Results.StatusCode(403);
             lock (a) return a.Files.Remove(fileId) ? Results.Ok() : Results.NotFound();
         });
 
@@ -88,7 +93,7 @@ public static class CloudServerApp
     }
 }
 
-public sealed record Credentials(string Email, string Password, string? PublicKeyBase64 = null, string? EncryptedPrivateKeyBlob = null);
+public sealed record Credentials(string Email, string Password);
 public sealed record EmailBody(string Email);
 public sealed record ResetBody(string Token, string NewPassword);
 public sealed record VaultPush(string CipherText, long? ExpectedVersion);
@@ -101,8 +106,6 @@ public sealed class Account
     public byte[] Salt { get; set; } = [];
     public byte[] Hash { get; set; } = [];
     public string Tier { get; set; } = "Free";
-    public string? PublicKeyBase64 { get; init; }
-    public string? EncryptedPrivateKeyBlob { get; init; }
     public long VaultVersion { get; set; }
     public string? VaultCipher { get; set; }
     public Dictionary<string, byte[]> Files { get; } = new();
@@ -119,7 +122,7 @@ public sealed class CloudStore(TextWriter mail)
     public object? Register(Credentials c)
     {
         if (string.IsNullOrWhiteSpace(c.Email) || string.IsNullOrEmpty(c.Password)) return null;
-        var a = new Account { Email = c.Email.Trim(), PublicKeyBase64 = c.PublicKeyBase64, EncryptedPrivateKeyBlob = c.EncryptedPrivateKeyBlob };
+        var a = new Account { Email = c.Email.Trim() };
         SetPassword(a, c.Password);
         lock (_gate)
         {

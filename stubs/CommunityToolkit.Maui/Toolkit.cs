@@ -31,11 +31,9 @@ namespace CommunityToolkit.Maui.Alerts
     public sealed class Toast : IToast
     {
         public string Text { get; private init; } = "";
-        public ToastDuration Duration { get; private init; }
-        public double TextSize { get; private init; }
 
         public static IToast Make(string message, ToastDuration duration = ToastDuration.Short, double textSize = 14)
-            => new Toast { Text = message, Duration = duration, TextSize = textSize };
+            => new Toast { Text = message };
 
         public Task Show(CancellationToken token = default)
         {
@@ -47,12 +45,10 @@ namespace CommunityToolkit.Maui.Alerts
     public sealed class Snackbar : ISnackbar
     {
         public string Text { get; private init; } = "";
-        public Action? Action { get; private init; }
         public string ActionButtonText { get; private init; } = "";
-        public TimeSpan Duration { get; private init; }
 
         public static ISnackbar Make(string message, Action? action = null, string actionButtonText = "OK", TimeSpan? duration = null)
-            => new Snackbar { Text = message, Action = action, ActionButtonText = actionButtonText, Duration = duration ?? TimeSpan.FromSeconds(3) };
+            => new Snackbar { Text = message, ActionButtonText = actionButtonText };
 
         /// <summary>Shows the message and its action's label; nobody taps the action here.</summary>
         public Task Show(CancellationToken token = default)

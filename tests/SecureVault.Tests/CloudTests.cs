@@ -96,8 +96,12 @@ public class CloudTests(CloudServerFixture server) : IClassFixture<CloudServerFi
     public async Task RemoteFiles_PutListGetDelete()
     {
         var client = Client();
-        await client.RegisterAsync(NewEmail(), "pw-1");
+        var email = NewEmail();
+        await client.RegisterAsync(email, "pw-1");
         var id = Guid.NewGuid().ToString("N");
+        // Remote files are Business-only.
+        Assert.False(await client.PushFileAsync(id, new byte[] { 1, 2, 3 }));
+        server.App.Services.GetRequiredService<CloudStore>().SetTier(email, "Business");
         Assert.Empty((await client.ListRemoteFilesAsync())!);
         Assert.True(await client.PushFileAsync(id, new byte[] { 1, 2, 3 }));
         Assert.Equal(id, Assert.Single((await client.ListRemoteFilesAsync())!).FileId);

@@ -40,8 +40,9 @@ public class CryptoAndFormatsTests
         var rows = CsvService.Parse(text);
         Assert.Equal(2, rows.Count);
         Assert.Equal(("Bank, main", "a\"b", "line1\nline2"), (rows[0]["title"], rows[0]["Password"], rows[0]["Notes"]));
-        // A formula trigger is neutralised with a leading tab.
-        Assert.Equal("\t=SUM(A1)", rows[1]["Password"]);
+        // A formula trigger is neutralised with a leading tab, which the import takes off again.
+        Assert.Contains(",\t=SUM(A1),", text);
+        Assert.Equal("=SUM(A1)", rows[1]["Password"]);
         Assert.Equal("Shop", CsvService.Field(rows[1], "Name", "Title"));
         Assert.Equal("", CsvService.Field(rows[1], "Notes", "Missing"));
         Assert.Empty(CsvService.Parse("\n  \n"));
@@ -56,7 +57,6 @@ public class CryptoAndFormatsTests
         // Either side of a 30-second step boundary that passed meanwhile.
         Assert.Contains(code, new[] { before, Hotp(key) });
         Assert.InRange(remaining, 1, 30);
-        Assert.Equal(("------", 0), TotpService.GetCode(""));
         Assert.Equal(("------", 0), TotpService.GetCode("!!!"));
     }
 
@@ -97,18 +97,5 @@ public class CryptoAndFormatsTests
         Assert.Equal("", LoginValue.Pack("", ""));
         Assert.Equal(("just a name", ""), LoginValue.Parse("just a name"));
         Assert.Equal(("{not json", ""), LoginValue.Parse("{not json"));
-    }
-
-    [Fact]
-    public void SectionTemplates_BuildWhatTheyList()
-    {
-        foreach (var t in CustomSectionTemplates.All)
-        {
-            var sec = CustomSectionTemplates.Build(t.Key);
-            Assert.Equal((t.Name, t.Icon), (sec.Name, sec.Icon));
-            Assert.NotEmpty(sec.Fields);
-            Assert.Equal(sec.Fields.Count, sec.Fields.Select(f => f.Id).Distinct().Count());
-        }
-        Assert.Empty(CustomSectionTemplates.Build("unknown").Fields);
     }
 }

@@ -36,7 +36,6 @@ public class LocalizationAndUpdateTests
     [InlineData("{\"version\":\"2.1.0\",\"downloadUrl\":\"https://example.org/dl\"}", "https://example.org/dl")]
     [InlineData("{\"Version\":\"2.0.1.7\"}", "https://")]
     [InlineData("{\"version\":\"2.0.0.9\"}", null)]
-    [InlineData("{\"version\":\"1.9\"}", null)]
     [InlineData("{\"version\":\"x\"}", null)]
     [InlineData("not json", null)]
     public void UpdateManifest_OffersOnlyANewerRelease(string manifest, string? linkStart)

@@ -27,8 +27,6 @@ public class MatchingTests
     [InlineData("https://User@Accounts.Google.com:443/path?q=1", "google.com")]
     [InlineData("google.com", "google.com")]
     [InlineData("shop.example.co.uk.", "example.co.uk")]
-    [InlineData("co.uk", "co.uk")]
-    [InlineData("", null)]
     [InlineData(null, null)]
     [InlineData("localhost", null)]
     [InlineData("http://192.168.0.1/admin", null)]

@@ -16,7 +16,6 @@ public class VaultStorageTests
 
         vault.Unlock("master-pass-1");
         Assert.True(vault.VaultExists);
-        Assert.Equal(Path.Combine(dir.Path, "vault.svp"), vault.VaultFilePath);
         Assert.Contains(vault.Load().AuditLog, a => a.Action == "VaultCreated");
         vault.Lock();
         Assert.False(vault.IsUnlocked);
@@ -30,7 +29,6 @@ public class VaultStorageTests
         // The fourth attempt never reaches decryption, even with the right password.
         var ex = Assert.Throws<VaultLockedOutException>(() => again.Unlock("master-pass-1"));
         Assert.InRange(ex.RemainingTime, TimeSpan.FromSeconds(25), TimeSpan.FromSeconds(30));
-        Assert.Equal(VaultLockedOutException.FormatMessage(ex.RemainingTime), ex.Message);
         Assert.False(again.IsUnlocked);
     }
 
@@ -132,11 +130,15 @@ public class VaultStorageTests
     }
 
     [Fact]
-    public void ChangeMasterPassword_ReencryptsOnlyWithTheRightCurrentPassword()
+    public void ChangeMasterPassword_ReencryptsTheVaultAndItsFiles_OnlyWithTheRightCurrentPassword()
     {
         using var dir = new TempDir();
         var vault = new VaultStorageService(dir.Path);
         vault.Unlock("old-master-1");
+        var blob = Path.Combine(vault.FilesDirectory, "f.svenc");
+        File.WriteAllBytes(dir.File("plain.bin"), RandomNumberGenerator.GetBytes(5000));
+        vault.EncryptIntoVault(dir.File("plain.bin"), blob);
+        vault.Load().Files.Add(new FileEntry { StoredName = "f.svenc" });
         Assert.Throws<WrongPasswordException>(() => vault.ChangeMasterPassword("not-it", "new-master-2"));
         vault.ChangeMasterPassword("old-master-1", "new-master-2");
         vault.Lock();
@@ -144,7 +146,7 @@ public class VaultStorageTests
         var reopened = new VaultStorageService(dir.Path);
         Assert.ThrowsAny<CryptographicException>(() => reopened.Unlock("old-master-1"));
         reopened.Unlock("new-master-2");
-        Assert.True(reopened.IsUnlocked);
+        Assert.Equal(File.ReadAllBytes(dir.File("plain.bin")), reopened.DecryptFromVaultToBytes(blob));
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public enum CustomFieldType
     /// <summary>Attached file.</summary>
     Attachment,
 
-    // Names the pages of other versions use; same stored values.
+    // The names the WPF and MAUI pages use for the members above, with the same stored values.
     Password = Secret,
     Pin = Secret,
     Note = Multiline,

@@ -90,7 +90,7 @@ public static class CryptoService
 
     // ---------- file format (Argon2id) ----------
 
-    private static byte[] Encrypt(byte[] plain, ReadOnlySpan<char> password)
+    internal static byte[] Encrypt(byte[] plain, ReadOnlySpan<char> password)
     {
         var salt = RandomNumberGenerator.GetBytes(SaltLen);
         var iv = RandomNumberGenerator.GetBytes(IvLen);

@@ -10,8 +10,8 @@ public static class CsvService
     public static string Escape(string field)
     {
         var f = field;
-        // A leading tab keeps spreadsheets from reading the cell as a formula; the tab is kept on
-        // re-import, since Parse does not strip it.
+        // A leading tab keeps spreadsheets from reading the cell as a formula; Parse takes it off
+        // again.
         if (f.Length > 0 && Array.IndexOf(Risky, f[0]) >= 0) f = "\t" + f;   // neutralise spreadsheet formulas
         // Quotes are doubled inside a quoted field, so a"b becomes "a""b".
         return f.Contains(',') || f.Contains('"') || f.Contains('\n') || f.Contains('\r')
@@ -60,7 +60,12 @@ public static class CsvService
             var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Short rows leave missing columns absent, extra fields are dropped, and with a
             // duplicate header name the later column wins.
-            for (var c = 0; c < header.Count && c < rows[r].Count; c++) d[header[c]] = rows[r][c];
+            // The tab that Escape put before a risky first character is taken off.
+            for (var c = 0; c < header.Count && c < rows[r].Count; c++)
+            {
+                var v = rows[r][c];
+                d[header[c]] = v.Length > 1 && v[0] == '\t' && Array.IndexOf(Risky, v[1]) >= 0 ? v[1..] : v;
+            }
             result.Add(d);
         }
         return result;

@@ -21,9 +21,9 @@ public class LicenseService
     private string? _cachePath;
 
     /// <summary>
-    /// The cloud API origin to talk to.
+    /// The cloud API origin to talk to; SECUREVAULT_SERVER, when set, gives its starting value.
     /// </summary>
-    public string ServerBaseUrl { get; set; } = "https://license-server.example";
+    public string ServerBaseUrl { get; set; } = Environment.GetEnvironmentVariable("SECUREVAULT_SERVER") is { Length: > 0 } s ? s : "https://license-server.example";
 
     /// <summary>
     /// Optional token protect/unprotect hooks the app shell wires up for platforms that have a
@@ -63,7 +63,7 @@ public class LicenseService
                     // When an unprotect hook exists its result is used as the token; without one,
                     // the stored string is taken as plaintext. A throwing hook lands in the empty
                     // catch, leaving the rest of the cache unloaded.
-                    AccessToken = rawToken == null ? null : (UnprotectToken?.Invoke(rawToken) ?? rawToken);
+                    AccessToken = rawToken == null ? null : UnprotectToken is { } unprotect ? unprotect(rawToken) : rawToken;
                     UserId = cache.UserId2;
                     LastSyncedVaultVersion = cache.LastSyncedVaultVersion2;
                 }

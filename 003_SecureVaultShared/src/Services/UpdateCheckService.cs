@@ -13,9 +13,10 @@ namespace SecureVault.Shared.Services;
 public static class UpdateCheckService
 {
     /// <summary>
-    /// Also used as the download link when the manifest gives none.
+    /// Also used as the download link when the manifest gives none. SECUREVAULT_UPDATE_MANIFEST,
+    /// when set, points it elsewhere.
     /// </summary>
-    private const string ManifestUrl = "https://vermelsvault.example/version.json";
+    private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("SECUREVAULT_UPDATE_MANIFEST") is { Length: > 0 } u ? u : "https://vermelsvault.example/version.json";
 
     /// <summary>
     /// One shared client for all checks; the 6-second timeout ends in the catch below and yields

@@ -276,7 +276,8 @@ public class VaultStorageService
 
     /// <summary>
     /// The password is swapped under the gate and the vault re-saved with it; if the save throws,
-    /// the old password is restored so the key in memory still matches the file.
+    /// the old password is restored so the key in memory still matches the file. The vault's files
+    /// are encrypted with the master password too, so each listed one is then re-encrypted.
     /// </summary>
     public void ChangeMasterPassword(string currentPassword, string newPassword)
     {
@@ -294,6 +295,9 @@ public class VaultStorageService
         data = Load(); // served from the in-memory cache
         try { Save(data); }
         catch { lock (_portableGate) { _password = oldPw; } throw; }
+        lock (_portableGate)
+            foreach (var path in data.Files.Select(f => Path.Combine(FilesDirectory, f.StoredName)).Where(File.Exists))
+                AtomicFile.WriteAllBytes(path, CryptoService.Encrypt(CryptoService.DecryptFileToBytes(path, oldPw), _password!));
         Array.Clear(oldPw);
     }
 
