@@ -66,6 +66,53 @@ public class MauiAppTests
         Assert.IsType<MainShell>(window.Page);
     }
 
+    private static MainShell CreateVaultToShell(TempDir dir)
+    {
+        var window = Host.Start(dir.Path);
+        var login = (LoginPage)window.Page!;
+        login.FindByName<Entry>("PwdEntry").Text = login.FindByName<Entry>("ConfEntry").Text = Master;
+        login.FindByName<Microsoft.Maui.Controls.Button>("UnlockBtn").SendClicked();
+        return Assert.IsType<MainShell>(window.Page);
+    }
+
+    /// <summary>As the flyout does: the item becomes current and its page appears.</summary>
+    private static Page OpenFromFlyout(MainShell shell, int item)
+    {
+        shell.CurrentItem = shell.Items[item];
+        var page = ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
+        ((IPageController)page).SendAppearing();
+        return page;
+    }
+
+    [Fact]
+    public void FlyoutHealthAndAuditPages_ShowWhatWasAddedAfterUnlock()
+    {
+        using var dir = new TempDir();
+        var shell = CreateVaultToShell(dir);
+        var data = MauiApp.Vault!.Load();
+        data.Passwords.Add(new PasswordEntry { Title = "Weak one", Password = "abc", Strength = PasswordStrength.Weak });
+        MauiApp.Vault.Log(data, "PasswordAdded", "Weak one");
+        MauiApp.Vault.Save(data);
+
+        Assert.Contains(OpenFromFlyout(shell, 2).GetVisualTreeDescendants().OfType<Label>(), l => l.Text == "•  Weak one");
+        var log = (IEnumerable<AuditLogEntry>)((CollectionView)((ContentPage)OpenFromFlyout(shell, 6)).Content).ItemsSource;
+        Assert.Equal("PasswordAdded", log.First().Action);
+    }
+
+    [Fact]
+    public async Task SavingANewSection_OpensItsList()
+    {
+        using var dir = new TempDir();
+        var hub = OpenFromFlyout(CreateVaultToShell(dir), 5);
+        hub.GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Button>().Single(b => b.Text == "+").SendClicked();
+        var editor = Assert.IsType<SectionEditorPage>(hub.Navigation.NavigationStack[^1]);
+        editor.GetVisualTreeDescendants().OfType<Entry>().First().Text = "Servers";
+        ((IMenuItemController)editor.ToolbarItems[0]).Activate();
+        await Until(() => hub.Navigation.NavigationStack[^1] is CustomSectionListPage);
+        Assert.Equal(2, hub.Navigation.NavigationStack.Count);
+        Assert.Equal("Servers", hub.Navigation.NavigationStack[^1].Title);
+    }
+
     private static FillRequest Request(string? webDomain, string package, AutofillId user, AutofillId pwd) =>
         new() { FillContexts = Contexts(webDomain, package, user, pwd, null, null) };
 

@@ -10,8 +10,9 @@ public class AuditPage : ContentPage
     {
         Title = Loc.T("Audit log");
         BackgroundColor = Theme.BgDark;
-        Build();
     }
+
+    protected override void OnAppearing() { base.OnAppearing(); Build(); }
 
     private void Build()
     {

@@ -485,9 +485,6 @@ public class CustomItemDetailPage : ContentPage
             team.UpdatedAt = DateTime.UtcNow;
             App.Vault.Log(data, "CustomItemAttachmentAdded", team.Title + ": " + info.Name);
             await App.Vault.SaveAsync(data);
-            // The local copy is updated as well, because RefreshAttachments filters by
-            // _item.AttachmentIds and not by the reloaded vault.
-            _item.AttachmentIds.Add(fe.Id);
             RefreshAttachments();
             await Toasty.Show(Loc.T("Zašifrované: {0}", info.Name));
         }

@@ -128,6 +128,7 @@ public partial class LoginPage : ContentPage
         catch (System.Security.Cryptography.CryptographicException)
         {
             BiometricVault.Remove();
+            BioBtn.IsVisible = false;
             _offerBioResave = true;
             ShowErr(Loc.T("Uložené heslo už nie je platné. Zadaj hlavné heslo ručne."));
         }

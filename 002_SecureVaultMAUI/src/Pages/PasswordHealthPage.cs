@@ -6,8 +6,7 @@ using SecureVault.Shared.Services;
 namespace SecureVault.MAUI.Pages;
 
 /// <summary>
-/// Read-only report built once from the vault when the page is constructed; it does not refresh
-/// while the page stays open.
+/// Read-only report, rebuilt from the vault each time the page appears.
 /// </summary>
 public class PasswordHealthPage : ContentPage
 {
@@ -15,8 +14,9 @@ public class PasswordHealthPage : ContentPage
     {
         Title = Loc.T("Bezpečnosť hesiel");
         BackgroundColor = Theme.BgDark;
-        Build();
     }
+
+    protected override void OnAppearing() { base.OnAppearing(); Build(); }
 
     private void Build()
     {

@@ -330,8 +330,8 @@ public class SectionEditorPage : ContentPage
             await Toasty.Show(Loc.T("Sekcia uložená"));
             // Po uložení novej sekcie hneď ukáž jej (zatiaľ prázdny) zoznam položiek.
             var newId = sec.Id;
+            Navigation.InsertPageBefore(new CustomSectionListPage(newId), this);
             await Navigation.PopAsync();
-            await Navigation.PushAsync(new CustomSectionListPage(newId));
         }
         else
         {
@@ -377,8 +377,8 @@ public class SectionEditorPage : ContentPage
         App.Vault.Log(vault, "CustomSectionDuplicated", sec.Name);
         await App.Vault.SaveAsync(vault);
         await Toasty.Show(Loc.T("Sekcia zduplikovaná"));
+        Navigation.InsertPageBefore(new CustomSectionListPage(sec.Id), this);
         await Navigation.PopAsync();
-        await Navigation.PushAsync(new CustomSectionListPage(sec.Id));
     }
 
     private async Task MoveInMenu(int delta)

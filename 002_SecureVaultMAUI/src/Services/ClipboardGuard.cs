@@ -17,6 +17,13 @@ public static class ClipboardGuard
 
         var cts = new CancellationTokenSource();
         _cts = cts;
+        // The wipe follows on its own after the delay; the caller goes on as soon as the value is
+        // on the clipboard.
+        _ = ClearLaterAsync(value, clearAfterSeconds, cts);
+    }
+
+    static async Task ClearLaterAsync(string value, int clearAfterSeconds, CancellationTokenSource cts)
+    {
         try
         {
             await Task.Delay(TimeSpan.FromSeconds(clearAfterSeconds), cts.Token);
