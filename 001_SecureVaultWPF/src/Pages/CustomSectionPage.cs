@@ -59,14 +59,10 @@ public class CustomSectionPage : Page
         var btnNew = new Button { Content = Loc.T("+ Nová položka"), Height = 34 };
         btnNew.SetResourceReference(StyleProperty, "BtnPrimary");
         btnNew.Click += (_, __) => { _list.SelectedItem = null; ShowEditor(null); };
-        var btnEdit = CustomUx.Ico("✏", Loc.T("Upraviť sekciu…"));
-        btnEdit.Click += (_, __) => NavigationService?.Navigate(new SectionEditorPage(_sectionId));
-        var btnDel = CustomUx.Ico("🗑", Loc.T("Zmazať sekciu…"));
-        btnDel.Click += OnDeleteSection;
 
         var title = new TextBlock { Text = sec == null ? "" : $"{sec.Icon}  {sec.Name}", FontSize = 18, FontWeight = FontWeights.Bold,
             VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-        var header = CustomUx.RowOf(title, btnEdit, btnDel);
+        var header = CustomUx.RowOf(title);
         header.Margin = new Thickness(0, 0, 0, 10);
         _search = new PlaceholderTextBox { PlaceholderText = Loc.T("🔍  Hľadať…"), Height = 36, Margin = new Thickness(0, 0, 0, 10) };
         _search.TextChanged += (_, __) => LoadItems();
@@ -140,16 +136,6 @@ public class CustomSectionPage : Page
             }
         }
         catch { }
-    }
-
-    private async void OnDeleteSection(object s, RoutedEventArgs e)
-    {
-        var data = App.Vault.Load();
-        var count = data.CustomItems.Count(i => i.SectionId == _sectionId);
-        if (!ThemedDialog.Confirm(Window.GetWindow(this), Loc.T("Zmazať sekciu „{0}“ aj s jej {1} položkami? Nedá sa vrátiť späť.", Section?.Name ?? "", count),
-                Loc.T("Zmazať sekciu"), null, danger: true)) return;
-        await CustomItemOps.DeleteSectionAsync(_sectionId);
-        (Window.GetWindow(this) as MainWindow)?.CloseDeletedSection();
     }
 
     internal void Toast(string m, bool err = false) => (Window.GetWindow(this) as MainWindow)?.Toast(m, err);

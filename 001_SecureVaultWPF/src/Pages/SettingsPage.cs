@@ -73,7 +73,7 @@ public class SettingsPage : Page
         card.Children.Add(Row(Loc.T("Potvrdiť nové heslo"), _confPwd));
         card.Children.Add(Btn(Loc.T("Zmeniť heslo"), "BtnGhost", ChangePasswordAsync));
 
-        card.Children.Add(CustomUx.Muted("WINDOWS HELLO", 16));
+        card.Children.Add(CustomUx.Muted(Loc.T("WINDOWS HELLO"), 16));
         _helloHost = new StackPanel();
         card.Children.Add(_helloHost);
     }
@@ -93,7 +93,7 @@ public class SettingsPage : Page
         var dir = App.Vault.VaultDirectory;
         if (HelloCredentialStore.Exists(dir))
         {
-            try { await HelloCredentialStore.SaveAsync(dir, next); }
+            try { if (!await HelloCredentialStore.SaveAsync(dir, next)) await HelloCredentialStore.RemoveAsync(dir); }
             catch { await HelloCredentialStore.RemoveAsync(dir); }
         }
         await RefreshHelloAsync();
@@ -125,8 +125,7 @@ public class SettingsPage : Page
             {
                 var pwd = App.Vault.SnapshotPasswordForBiometric();
                 if (pwd == null) return;
-                try { await HelloCredentialStore.SaveAsync(dir, pwd); }
-                catch (OperationCanceledException) { Toast(Loc.T("Odomknutie cez Windows Hello zlyhalo alebo bolo zrušené."), true); return; }
+                if (!await HelloCredentialStore.SaveAsync(dir, pwd)) { Toast(Loc.T("Odomknutie cez Windows Hello zlyhalo alebo bolo zrušené."), true); return; }
                 await RefreshHelloAsync();
                 Toast(Loc.T("Windows Hello zapnuté."));
             }));
@@ -214,7 +213,10 @@ public class SettingsPage : Page
         // Locked first, so no session keeps using the data that is replaced.
         string vaultFile = App.Vault.VaultFilePath, filesDir = App.Vault.FilesDirectory;
         App.Vault.Lock();
-        await Task.Run(() => VaultBackupService.RestoreBackup(dlg.FileName, vaultFile, filesDir));
+        // The vault is locked either way, so a failed restore also goes back to the login window,
+        // after its error.
+        try { await Task.Run(() => VaultBackupService.RestoreBackup(dlg.FileName, vaultFile, filesDir)); }
+        catch (Exception ex) { ThemedDialog.Info(Window.GetWindow(this), ErrorMessages.Friendly(ex, "Settings"), warn: true); }
         BackToLogin();
     }
 
@@ -260,17 +262,6 @@ public class SettingsPage : Page
         }
         var biz = lic.Current.IsBusinessActive;
         _accountHost.Children.Add(Note((lic.Current.AccountEmail ?? "") + " · " + (biz ? Loc.T("Plán: Business") : Loc.T("Plán: Free"))));
-        var row = new WrapPanel();
-        if (!biz)
-            row.Children.Add(Btn(Loc.T("Prejsť na Business"), "BtnPrimary", async () =>
-            {
-                var url = await lic.StartBusinessCheckoutAsync();
-                if (url == null) { Toast(Loc.T("Platbu sa nepodarilo spustiť. Skúste to prosím znova."), true); return; }
-                CustomUx.OpenUrl(url);
-            }));
-        row.Children.Add(Btn(Loc.T("Obnoviť stav"), "BtnGhost", async () => { await lic.RefreshFromServerAsync(); RefreshAccount(); }));
-        row.Children.Add(Btn(Loc.T("Odhlásiť sa"), "BtnGhost", () => { lic.SignOut(); RefreshAccount(); return Task.CompletedTask; }));
-        _accountHost.Children.Add(row);
     }
 
     // ── About ───────────────────────────────────────────────────

@@ -22,16 +22,17 @@ public static class HelloCredentialStore
 
     public static bool Exists(string vaultDir) => File.Exists(PathIn(vaultDir));
 
-    public static async Task SaveAsync(string vaultDir, string masterPassword)
+    /// <summary>Shows the Windows Hello prompt; false when no key can be had or the prompt fails or is cancelled.</summary>
+    public static async Task<bool> SaveAsync(string vaultDir, string masterPassword)
     {
         var created = await KeyCredentialManager.RequestCreateAsync(HelloKeyGuard.KeyName, KeyCredentialCreationOption.FailIfExists);
         var key = created.Status == KeyCredentialStatus.CredentialAlreadyExists
             ? (await KeyCredentialManager.OpenAsync(HelloKeyGuard.KeyName)).Credential
             : created.Credential;
-        if (key is null) throw new InvalidOperationException(Loc.T("Windows Hello kľúč sa nepodarilo vytvoriť."));
+        if (key is null) return false;
 
         var challenge = RandomNumberGenerator.GetBytes(ChallengeLen);
-        var aesKey = await DeriveKeyAsync(key, challenge) ?? throw new OperationCanceledException();
+        if (await DeriveKeyAsync(key, challenge) is not { } aesKey) return false;
         var nonce = RandomNumberGenerator.GetBytes(NonceLen);
         var plain = Encoding.UTF8.GetBytes(masterPassword);
         var cipher = new byte[plain.Length];
@@ -43,6 +44,7 @@ public static class HelloCredentialStore
             AtomicFile.WriteAllBytes(PathIn(vaultDir), ProtectedData.Protect(blob, null, DataProtectionScope.CurrentUser));
         }
         finally { CryptographicOperations.ZeroMemory(plain); CryptographicOperations.ZeroMemory(aesKey); }
+        return true;
     }
 
     /// <summary>Shows the Windows Hello prompt; null when it fails, is cancelled or the file is unreadable.</summary>

@@ -108,7 +108,6 @@ public static class TrayIconService
         // ToList snapshots the window collection because closing windows changes it during
         // iteration.
         foreach (var w in System.Linq.Enumerable.OfType<Window>(System.Windows.Application.Current.Windows).ToList()) w.Close();
-        // Opened after the closes so the application still has a window and does not shut down.
         new LoginWindow().Show();
     }
 
