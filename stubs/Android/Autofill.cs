@@ -1,6 +1,6 @@
 // Stand-in for the Android autofill framework (Android.Views.Autofill, Android.App.Assist,
 // Android.Service.Autofill): the request's view structure can be built by the host or a test,
-// callbacks record what they receive and builders keep what is set.
+// callbacks record what they receive and builders keep what is read back.
 using Android.Content;
 using Android.Views.Autofill;
 using Android.Widget;
