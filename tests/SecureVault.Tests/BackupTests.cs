@@ -67,5 +67,10 @@ public class BackupTests
         Assert.Equal("old", File.ReadAllText(vaultFile));
         Assert.True(Directory.Exists(dir.File("ws/files")));
         Assert.False(File.Exists(dir.File("escape.txt")));
+
+        // A files folder that cannot be moved aside stops the restore with the vault still in place.
+        File.WriteAllText(dir.File("ws/files.replaced"), "in the way");
+        Assert.ThrowsAny<IOException>(() => VaultBackupService.RestoreBackup(evil, vaultFile, dir.File("ws/files")));
+        Assert.Equal("old", File.ReadAllText(vaultFile));
     }
 }

@@ -39,9 +39,11 @@ public class VaultStorageTests
         var vault = new VaultStorageService(dir.Path);
         Assert.Null(vault.GetLockoutRemaining());
 
-        // A garbled counter file counts as the longest lockout, starting now.
+        // A garbled counter file counts as the longest lockout, from when it was written.
         File.WriteAllText(dir.File("lockout.json"), "{not json");
         Assert.InRange(vault.GetLockoutRemaining()!.Value, TimeSpan.FromMinutes(14), TimeSpan.FromMinutes(15));
+        File.SetLastWriteTimeUtc(dir.File("lockout.json"), DateTime.UtcNow.AddMinutes(-16));
+        Assert.Null(vault.GetLockoutRemaining());
 
         // Two failures are free; a third long ago has expired.
         File.WriteAllText(dir.File("lockout.json"), "{\"FailedAttempts\":2,\"LastFailedUtc\":\"" + DateTime.UtcNow.ToString("O") + "\"}");

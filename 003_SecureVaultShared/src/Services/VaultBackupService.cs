@@ -109,8 +109,17 @@ public static class VaultBackupService
         if (File.Exists(vaultFilePath)) File.Move(vaultFilePath, previousVaultPath);
         if (hadFiles)
         {
-            if (Directory.Exists(previousFilesPath)) Directory.Delete(previousFilesPath, recursive: true);
-            Directory.Move(filesDirectory, previousFilesPath);
+            // A files folder that cannot be moved aside puts the vault back before the error goes on.
+            try
+            {
+                if (Directory.Exists(previousFilesPath)) Directory.Delete(previousFilesPath, recursive: true);
+                Directory.Move(filesDirectory, previousFilesPath);
+            }
+            catch
+            {
+                if (File.Exists(previousVaultPath)) File.Move(previousVaultPath, vaultFilePath);
+                throw;
+            }
         }
 
         try

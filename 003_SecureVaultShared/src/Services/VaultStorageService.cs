@@ -367,13 +367,13 @@ public class VaultStorageService
     private LockoutState ReadLockout()
     {
         if (!File.Exists(LockoutFilePath)) return new LockoutState();
-        // An unreadable or corrupt lockout file counts as the maximum lockout starting now, so
-        // deleting or garbling it does not reset the throttle.
+        // An unreadable or corrupt lockout file counts as the maximum lockout from when the file
+        // was last written, so garbling it does not reset the throttle and the wait still ends.
         try { return JsonSerializer.Deserialize<LockoutState>(File.ReadAllText(LockoutFilePath)) ?? FreshLockout(); }
         catch { return FreshLockout(); }
     }
 
-    private static LockoutState FreshLockout() => new() { FailedAttempts = LockoutThreshold + _lockoutSteps.Length - 1, LastFailedUtc = DateTime.UtcNow };
+    private LockoutState FreshLockout() => new() { FailedAttempts = LockoutThreshold + _lockoutSteps.Length - 1, LastFailedUtc = File.GetLastWriteTimeUtc(LockoutFilePath) };
 
     private void RecordFailedAttempt()
     {
@@ -381,7 +381,7 @@ public class VaultStorageService
         state.FailedAttempts++;
         state.LastFailedUtc = DateTime.UtcNow;
         // A failed write is ignored, so the attempt is then not counted.
-        try { File.WriteAllText(LockoutFilePath, JsonSerializer.Serialize(state)); } catch { }
+        try { AtomicFile.WriteAllText(LockoutFilePath, JsonSerializer.Serialize(state)); } catch { }
     }
 
     private void ResetLockout()
