@@ -122,7 +122,7 @@ private static void ExtractSubmittedValues(AssistStructure.ViewNode node,
                                             ref string? username, ref string? password,
                                             ref string? webDomain, ref string? lastText)
 {
-    const int flagHasPassword = 128;       // InputType text-password variation bit
+    const int flagHasPassword = 128;       // InputType text-password variation
 
     if (webDomain == null && !string.IsNullOrEmpty(node.WebDomain))
     {
@@ -135,8 +135,11 @@ private static void ExtractSubmittedValues(AssistStructure.ViewNode node,
     var hints = node.GetAutofillHints();
     var isPassword = hints?.Any(h => h == "password") == true;
     var isUsername = hints?.Any(h => h == "username" || h == "emailAddress") == true;
+    // The variation is compared whole (mask 0xff0): password 0x80, visible password 0x90, web
+    // password 0xe0; web e-mail (0xd0) and other variations merely share the 0x80 bit.
+    var variation = (int)node.InputType & 0xff0;
     var isMarkedInput = node.InputType != InputTypes.Null
-        && ((int)node.InputType & flagHasPassword) != 0;
+        && (variation == flagHasPassword || variation == 0x90 || variation == 0xe0);
     var sp = CurrentText(node);
     if (!string.IsNullOrEmpty(sp))
     {
@@ -188,8 +191,10 @@ private static void CollectFields(AssistStructure.ViewNode node, ref AutofillId?
     var hints = node.GetAutofillHints();
     var isPassword = hints?.Any(h => h == "password") == true;
     var isUsername = hints?.Any(h => h == "username" || h == "emailAddress") == true;
+    // The whole variation is compared, as in ExtractSubmittedValues.
+    var variation = (int)node.InputType & 0xff0;
     var isMarkedInput = node.InputType != InputTypes.Null
-        && ((int)node.InputType & flagHasPassword) != 0;
+        && (variation == flagHasPassword || variation == 0x90 || variation == 0xe0);
     var isText = node.AutofillType == AutofillType.Text;
 
     if (node.AutofillId != null)
@@ -215,13 +220,22 @@ private static void CollectFields(AssistStructure.ViewNode node, ref AutofillId?
     }
 }
 
+// Browsers, whose reported web domain is the page's own.
+private static readonly HashSet<string> Browsers = new(StringComparer.Ordinal)
+{
+    "com.android.chrome", "com.chrome.beta", "com.chrome.dev", "org.mozilla.firefox", "org.mozilla.firefox_beta",
+    "org.mozilla.focus", "com.microsoft.emmx", "com.brave.browser", "com.opera.browser",
+    "com.sec.android.app.sbrowser", "com.duckduckgo.mobile.android", "com.vivaldi.browser",
+};
+
 internal static async Task<FillResponse?> BuildFillResponseForAsync(
     Context ctx, AutofillId? userField, AutofillId? pwdField,
     string packageName, string? webDomain)
 {
     var builder = new FillResponse.Builder();
 
-    // Browsers are matched by the page's web domain, native apps by package name.
+    // Browsers are matched by the page's web domain, native apps by package name. A web domain
+    // that any other app reports is no origin, so its matches take the asset-link check below.
     var vault = App.Vault.Load();
     var matches = CredentialMatcher.Match(vault.Passwords, new CredentialMatcher.Request
     {
@@ -231,7 +245,7 @@ internal static async Task<FillResponse?> BuildFillResponseForAsync(
 
     // A package match alone is not an origin check: for native apps, keep only
     // entries whose site's Digital Asset Links name this package and signer.
-    if (string.IsNullOrEmpty(webDomain) && matches.Count > 0)
+    if ((string.IsNullOrEmpty(webDomain) || !Browsers.Contains(packageName)) && matches.Count > 0)
         matches = await FilterByAssetLinksAsync(ctx, matches, packageName).ConfigureAwait(false);
 
     if (matches.Count == 0)

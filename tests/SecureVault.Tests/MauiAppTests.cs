@@ -113,6 +113,39 @@ public class MauiAppTests
         Assert.Equal("Servers", hub.Navigation.NavigationStack[^1].Title);
     }
 
+    [Fact]
+    public async Task CustomItemDetail_TotpTicksAgainOnReturn_AndACancelledReplaceKeepsTheFile()
+    {
+        using var dir = new TempDir();
+        var shell = CreateVaultToShell(dir);
+        var vault = MauiApp.Vault!;
+        var data = vault.Load();
+        var section = new CustomSection { Name = "Servers", Fields = [new() { Label = "2FA", Type = CustomFieldType.Totp }, new() { Label = "Key", Type = CustomFieldType.Attachment }] };
+        var stored = Path.Combine(vault.FilesDirectory, "key.svenc");
+        File.WriteAllText(stored, "blob");
+        var file = new FileEntry { OriginalName = "key.pem", StoredName = "key.svenc" };
+        var item = new CustomItem { SectionId = section.Id, Title = "db1", Values = { [section.Fields[0].Id.ToString("N")] = "JBSWY3DPEHPK3PXP", [section.Fields[1].Id.ToString("N")] = file.Id.ToString("N") } };
+        data.CustomSections.Add(section);
+        data.CustomItems.Add(item);
+        data.Files.Add(file);
+        vault.Save(data);
+
+        var page = new CustomItemDetailPage(section.Id, item);
+        await shell.Navigation.PushAsync(page);
+        ((IPageController)page).SendAppearing();
+        ((IPageController)page).SendDisappearing();   // e.g. the attachment preview opens
+        ((IPageController)page).SendAppearing();
+        var live = page.GetVisualTreeDescendants().OfType<Label>().Single(l => l.Text?.StartsWith("🔢") == true);
+        live.Text = "";
+        await Until(() => live.Text != "");
+
+        // The host's picker has no file to give, as when the user cancels it.
+        page.GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Button>().Single(b => b.Text == Loc.T("Vymeniť")).SendClicked();
+        Assert.True(File.Exists(stored));
+        Assert.Contains(vault.Load().Files, f => f.Id == file.Id);
+        ((IPageController)page).SendDisappearing();
+    }
+
     private static FillRequest Request(string? webDomain, string package, AutofillId user, AutofillId pwd) =>
         new() { FillContexts = Contexts(webDomain, package, user, pwd, null, null) };
 
@@ -125,7 +158,9 @@ public class MauiAppTests
                 WebDomain = webDomain, WebScheme = webDomain is null ? null : "https",
                 Children =
                 [
-                    new AssistStructure.ViewNode { AutofillId = user, AutofillType = AutofillType.Text, Hints = ["username"], Text = typedUser },
+                    // A web form's e-mail box: text class, web e-mail variation (0xd0).
+                    new AssistStructure.ViewNode { AutofillId = user, AutofillType = AutofillType.Text, Hints = ["username"], Text = typedUser,
+                        InputType = Android.Text.InputTypes.ClassText | (Android.Text.InputTypes)0xd0 },
                     new AssistStructure.ViewNode { AutofillId = pwd, AutofillType = AutofillType.Text, Text = typedPwd,
                         InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationPassword },
                 ],

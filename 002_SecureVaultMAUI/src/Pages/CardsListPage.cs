@@ -95,15 +95,19 @@ public class CardsListPage : ContentPage
     private async void DeleteCard(CardEntry c)
     {
         if (!await DisplayAlert(Loc.T("Zmazať?"), Loc.T("Zmazať kartu?"), Loc.T("Zmazať"), Loc.T("Zrušiť"))) return;
-        // Reloads the vault instead of using the displayed list, so the save writes back the whole
-        // current vault with only this card taken out.
-        var data = App.Vault.Load();
-        // Removes every card with this Id, not the passed instance, so the list object may be
-        // stale; an Id that is no longer stored removes nothing but still gets a deletion record.
-        data.Cards.RemoveAll(x => x.Id == c.Id);
-        data.Deletions.Add(new DeletionRecord { EntryId = c.Id });
-        App.Vault.Log(data, "CardDeleted", c.CardholderName);
-        await App.Vault.SaveAsync(data);
-        Reload();
+        try
+        {
+            // Reloads the vault instead of using the displayed list, so the save writes back the whole
+            // current vault with only this card taken out.
+            var data = App.Vault.Load();
+            // Removes every card with this Id, not the passed instance, so the list object may be
+            // stale; an Id that is no longer stored removes nothing but still gets a deletion record.
+            data.Cards.RemoveAll(x => x.Id == c.Id);
+            data.Deletions.Add(new DeletionRecord { EntryId = c.Id });
+            App.Vault.Log(data, "CardDeleted", c.CardholderName);
+            await App.Vault.SaveAsync(data);
+            Reload();
+        }
+        catch (Exception ex) { await DisplayAlert(Loc.T("Chyba"), ex.Message, "OK"); }
     }
 }

@@ -48,12 +48,19 @@ public class CustomItemDetailPage : ContentPage
         _totpCts?.Cancel();
     }
 
+    // A page pushed over this one (the attachment preview) stops the ticker; coming back starts it again.
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        if (_totpCts?.IsCancellationRequested == true) StartTotp();
+    }
+
     private void Build()
     {
         var sec = Section;
-        // With the section gone, the page pops itself and leaves Content unset. The field lists
-        // stay empty and OnSave returns early because Section is null.
-        if (sec == null) { Navigation.PopAsync(); return; }
+        // With the section gone, the page pops itself once it appears and leaves Content unset.
+        // The field lists stay empty and OnSave returns early because Section is null.
+        if (sec == null) { Appearing += async (_, _) => await Navigation.PopAsync(); return; }
         var col = new VerticalStackLayout { Padding = new Thickness(16, 12), Spacing = 0 };
         void A(string label, View v) { col.Children.Add(CsUx.Lbl(label)); col.Children.Add(v);
             col.Children.Add(new BoxView { HeightRequest = 10, Color = Colors.Transparent }); }
@@ -429,11 +436,11 @@ public class CustomItemDetailPage : ContentPage
             var replace = MiniBtn(Loc.T("Vymeniť"));
             replace.Clicked += async (_, _) =>
             {
-                // Replace deletes the old file before the picker opens. If the user then cancels
-                // the picker, the old file is gone and cur still holds its id until Refresh shows
-                // the add button.
-                await DeleteFieldFile(cur);
+                // The old file is deleted only once a new one is stored, so a cancelled picker
+                // keeps it.
+                var old = cur;
                 await PickFieldFile(id => { cur = id; Refresh(); });
+                if (cur != old) await DeleteFieldFile(old);
             };
             var del = MiniBtn(Loc.T("Odstrániť")); del.TextColor = Theme.Red;
             del.Clicked += async (_, _) =>

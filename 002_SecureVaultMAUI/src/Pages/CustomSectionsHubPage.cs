@@ -87,7 +87,7 @@ public class CustomSectionsHubPage : ContentPage
     /// </summary>
     protected override void OnAppearing() { base.OnAppearing(); Load(); }
 
-    void Load()
+    async void Load()
     {
         try
         {
@@ -99,6 +99,6 @@ public class CustomSectionsHubPage : ContentPage
             // keeps its last state.
             _empty.IsVisible = list.Count == 0;
         }
-        catch (System.Exception) { }
+        catch (System.Exception ex) { await DisplayAlert(Loc.T("Chyba"), ex.Message, "OK"); }
     }
 }

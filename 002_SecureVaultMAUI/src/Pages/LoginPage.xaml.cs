@@ -132,6 +132,10 @@ public partial class LoginPage : ContentPage
             _offerBioResave = true;
             ShowErr(Loc.T("Uložené heslo už nie je platné. Zadaj hlavné heslo ručne."));
         }
+        catch (Exception ex)
+        {
+            ShowErr(ex.Message);
+        }
     }
 
     private async void OnUnlock(object s, EventArgs e)

@@ -130,11 +130,11 @@ public class NotesListPage : ContentPage
         }, 0, 1);
     }
 
-    protected override void OnAppearing() { base.OnAppearing(); Load(); }
+    protected override void OnAppearing() { base.OnAppearing(); Load(_search.Text); }
 
     /// <summary>
-    /// The filter defaults to empty, so OnAppearing always shows the full list even while the
-    /// search box holds text.
+    /// The filter defaults to empty; OnAppearing passes the search box's text, so the list keeps
+    /// its filter.
     /// </summary>
     private async void Load(string f = "")
     {
@@ -162,17 +162,21 @@ public class NotesListPage : ContentPage
         // Nothing changes unless the user picks the confirm button; cancel or dismissing the
         // dialog returns false.
         if (!await DisplayAlert(Loc.T("Zmazať?"), Loc.T("Zmazať '{0}'?", n.Title), Loc.T("Zmazať"), Loc.T("Zrušiť"))) return;
-        // The vault is read fresh here rather than taken from the list, so the removal applies to
-        // the stored data. The list is rebuilt afterwards with the current search text.
-        var data = App.Vault.Load();
-        data.Notes.RemoveAll(x => x.Id == n.Id);
-        // Alongside the removal, a deletion record with the note's Id is added to the same data
-        // object that gets saved.
-        data.Deletions.Add(new DeletionRecord { EntryId = n.Id });
-        App.Vault.Log(data, "NoteDeleted", n.Title);
-        // The log entry is written into the data before saving, so the removal, the record and the
-        // log are stored in one save.
-        await App.Vault.SaveAsync(data);
-        Load(_search.Text);
+        try
+        {
+            // The vault is read fresh here rather than taken from the list, so the removal applies to
+            // the stored data. The list is rebuilt afterwards with the current search text.
+            var data = App.Vault.Load();
+            data.Notes.RemoveAll(x => x.Id == n.Id);
+            // Alongside the removal, a deletion record with the note's Id is added to the same data
+            // object that gets saved.
+            data.Deletions.Add(new DeletionRecord { EntryId = n.Id });
+            App.Vault.Log(data, "NoteDeleted", n.Title);
+            // The log entry is written into the data before saving, so the removal, the record and the
+            // log are stored in one save.
+            await App.Vault.SaveAsync(data);
+            Load(_search.Text);
+        }
+        catch (Exception ex) { await DisplayAlert(Loc.T("Chyba"), ex.Message, "OK"); }
     }
 }

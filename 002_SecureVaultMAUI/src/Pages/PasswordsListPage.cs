@@ -96,7 +96,7 @@ public class PasswordsListPage : ContentPage
         Content = grid;
     }
 
-    protected override void OnAppearing() { base.OnAppearing(); Load(); }
+    protected override void OnAppearing() { base.OnAppearing(); Load(_search.Text); }
 
     /// <summary>
     /// An empty or whitespace filter shows every entry sorted by title; otherwise entries match on
@@ -119,16 +119,20 @@ public class PasswordsListPage : ContentPage
     async void DeletePassword(PasswordEntry p)
     {
         if (!await DisplayAlert(Loc.T("Zmazať?"), Loc.T("Zmazať '{0}'?", p.Title), Loc.T("Zmazať"), Loc.T("Zrušiť"))) return;
-        var v = App.Vault.Load();
-        // Removal is by Id against a freshly loaded vault, not by reference, because the row's
-        // object came from an earlier Load and is not the instance held in this copy.
-        v.Passwords.RemoveAll(x => x.Id == p.Id);
-        // A deletion record is added alongside the removal; both changes and the log entry go into
-        // the same vault object before the single save.
-        v.Deletions.Add(new DeletionRecord { EntryId = p.Id });
-        App.Vault.Log(v, "PasswordDeleted", p.Title);
-        await App.Vault.SaveAsync(v);
-        // Reloads with the current search text so the list keeps its filter after a delete.
-        Load(_search.Text);
+        try
+        {
+            var v = App.Vault.Load();
+            // Removal is by Id against a freshly loaded vault, not by reference, because the row's
+            // object came from an earlier Load and is not the instance held in this copy.
+            v.Passwords.RemoveAll(x => x.Id == p.Id);
+            // A deletion record is added alongside the removal; both changes and the log entry go into
+            // the same vault object before the single save.
+            v.Deletions.Add(new DeletionRecord { EntryId = p.Id });
+            App.Vault.Log(v, "PasswordDeleted", p.Title);
+            await App.Vault.SaveAsync(v);
+            // Reloads with the current search text so the list keeps its filter after a delete.
+            Load(_search.Text);
+        }
+        catch (Exception ex) { await DisplayAlert(Loc.T("Chyba"), ex.Message, "OK"); }
     }
 }
