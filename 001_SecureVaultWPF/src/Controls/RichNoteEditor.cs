@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -36,22 +35,39 @@ public partial class RichNoteEditor : UserControl
 
     // Whitelist obsahu načítaného z vaultu (údaj, ktorý vie zneužiť len útočník s kópiou zašifrovanej databázy — tá je už aj tak uzamknutá masterom). Akýkoľvek iný element (content XAML aj <Bold x="{...}" />) = neznáme správanie/bindingy → radšej pokles na prosté textové prečítanie.
     private static readonly HashSet<string> AllowedElements = new(StringComparer.Ordinal)
-    { "FlowDocument", "Paragraph", "Run", "Span", "Bold", "Italic", "Underline", "List", "ListItem", "LineBreak" };
+    { "FlowDocument", "Paragraph", "Run", "Span", "Bold", "Italic", "Underline", "List", "ListItem", "LineBreak", "TextDecoration", "TextDecorationCollection" };
+
+    private const string PresentationNamespace = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
 
     private static bool IsSafeFlowDocumentXaml(string xaml)
     {
-        // Any attribute value starting with "{" is rejected, which blocks markup extensions such
-        // as bindings.
-        if (xaml.Contains("=\"{") || xaml.Contains("='{")) return false;
-        // Only opening tag names are checked. Closing tags and "<?" do not match the pattern.
-        foreach (Match m in Regex.Matches(xaml, @"<\s*([A-Za-z_][\w.:]*)"))
+        // The XML is parsed, so each element and attribute is judged by the namespace, name and
+        // decoded value that the XAML reader will see.
+        try
         {
-            var raw = m.Groups[1].Value;
-            // Any namespace prefix is dropped so "x:Bold" is judged as "Bold".
-            var name = raw.Contains(':') ? raw[(raw.IndexOf(':') + 1)..] : raw;
-            if (!AllowedElements.Contains(name)) return false;
+            using var xr = XmlReader.Create(new StringReader(xaml));
+            while (xr.Read())
+            {
+                if (xr.NodeType == XmlNodeType.ProcessingInstruction) return false;
+                if (xr.NodeType != XmlNodeType.Element) continue;
+                // Every element is a whitelisted WPF type; the only property element is the text
+                // decorations (underline) of one.
+                var name = xr.LocalName;
+                var dot = name.IndexOf('.');
+                if (xr.NamespaceURI != PresentationNamespace
+                    || !(dot < 0 ? AllowedElements.Contains(name) : AllowedElements.Contains(name[..dot]) && name[(dot + 1)..] == "TextDecorations"))
+                    return false;
+                // Namespace declarations and xml:space/xml:lang pass; any other attribute in a
+                // namespace, or whose value starts with "{" (a markup extension), is rejected.
+                while (xr.MoveToNextAttribute())
+                {
+                    if (xr.NamespaceURI is "http://www.w3.org/2000/xmlns/" or "http://www.w3.org/XML/1998/namespace") continue;
+                    if (xr.NamespaceURI.Length != 0 || xr.Value.TrimStart().StartsWith('{')) return false;
+                }
+            }
+            return true;
         }
-        return true;
+        catch (XmlException) { return false; }
     }
 
     /// <summary>

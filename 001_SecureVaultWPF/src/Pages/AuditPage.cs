@@ -51,7 +51,9 @@ public class AuditPage : Page
 
         // The "Card" style is applied as a resource reference so it also follows theme changes.
         var outer = new Border { Margin = new Thickness(22,18,22,18) }; outer.SetResourceReference(StyleProperty, "Card");
-        var content = new StackPanel { Margin = new Thickness(8) };
+        // The list fills what the header leaves, so it scrolls instead of growing past the window.
+        var content = new DockPanel { Margin = new Thickness(8) };
+        DockPanel.SetDock(headerGrid, Dock.Top);
         content.Children.Add(headerGrid);
         content.Children.Add(lv);
         outer.Child = content;

@@ -121,9 +121,9 @@ namespace SecureVault.WPF.Pages
 
         private async void EncFiles(string[] paths)
         {
-            // The vault is loaded once before the loop and saved once after it, so every added
-            // entry lands in a single save.
-            var data = App.Vault.Load();
+            // The new entries are collected while the files encrypt and added to the vault as it
+            // stands after the loop, so changes made meanwhile are kept; one save holds them all.
+            var added = new List<FileEntry>();
             int ok = 0;
             foreach (var src in paths)
             {
@@ -134,21 +134,27 @@ namespace SecureVault.WPF.Pages
                     // a name, and keeps the original name out of the vault directory.
                     string stored = Guid.NewGuid().ToString("N") + ".svenc";
                     var dest = System.IO.Path.Combine(App.Vault.FilesDirectory, stored);
-                    // Encryption runs off the UI thread; the entry is added to data only after the
+                    // Encryption runs off the UI thread; the entry is added only after the
                     // encrypted file is written, so a failed file leaves no listing.
                     await Task.Run(() => App.Vault.EncryptIntoVault(src, dest));
-                    data.Files.Add(new FileEntry { OriginalName = info.Name, StoredName = stored, SizeBytes = info.Length });
+                    added.Add(new FileEntry { OriginalName = info.Name, StoredName = stored, SizeBytes = info.Length });
                     ok++;
                 }
                 catch { }
             }
-            // The log and save run once after the loop even when every file failed, so a batch
-            // with no successes still records "FilesEncrypted" with a count of 0 and writes the
-            // vault.
-            App.Vault.Log(data, "FilesEncrypted", $"{ok}");
-            await App.Vault.SaveAsync(data);
-            LoadFiles();
-            Toast(Loc.T("Zašifrovaných {0} súborov", ok));
+            try
+            {
+                // The log and save run once after the loop even when every file failed, so a batch
+                // with no successes still records "FilesEncrypted" with a count of 0 and writes the
+                // vault.
+                var data = App.Vault.Load();
+                data.Files.AddRange(added);
+                App.Vault.Log(data, "FilesEncrypted", $"{ok}");
+                await App.Vault.SaveAsync(data);
+                LoadFiles();
+                Toast(Loc.T("Zašifrovaných {0} súborov", ok));
+            }
+            catch (System.Exception ex) { Toast(Services.ErrorMessages.Friendly(ex, "FileAdd"), true); }
         }
 
         private async void OnPreview(object s, RoutedEventArgs e)

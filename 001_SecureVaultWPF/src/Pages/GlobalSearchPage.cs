@@ -117,8 +117,8 @@ public class GlobalSearchPage : Page
     {
         SetResourceReference(BackgroundProperty, "BgDark");
         BuildUI();
-        // Focus is requested during construction so typing can start straight away.
-        _search.Focus();
+        // Focus is requested once the page is loaded so typing can start straight away.
+        Loaded += (_, _) => _search.Focus();
     }
 
     private void BuildUI()
@@ -191,7 +191,7 @@ public class GlobalSearchPage : Page
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { (Window.GetWindow(this) as Views.MainWindow)?.Toast(Services.ErrorMessages.Friendly(ex, "Search"), true); }
 
         // Results from all kinds are mixed and sorted only by title, ignoring case in the current
         // culture.

@@ -134,7 +134,7 @@ public partial class NotesPage : System.Windows.Controls.Page
         _pinned = false;
         _favourite = false;
         SelectColor(ChipColors[0]);
-        PinBtn.Content = "📌";
+        PinBtn.Content = "📍";
         FavBtn.Content = "☆";
         DelBtn.Visibility = System.Windows.Visibility.Collapsed;
         UpdateWordCount();
@@ -244,7 +244,8 @@ public partial class NotesPage : System.Windows.Controls.Page
         // Obnov zoznam a znova vyber uloženú poznámku.
         LoadList(Search.Text);
         // After reloading, the saved note is found again by Id, because the list now holds new
-        // objects. If the search filter hides it, the editor keeps its previous contents.
+        // objects. If the search filter hides it, the editor keeps its contents and stays bound
+        // to the saved note, so the next save updates it.
         if (List.ItemsSource is IEnumerable<NoteEntry> notes)
         {
             var saved = notes.FirstOrDefault(n => n.Id == savedId);
@@ -253,6 +254,7 @@ public partial class NotesPage : System.Windows.Controls.Page
                 List.SelectedItem = saved;
                 Fill(saved);
             }
+            else _current = data.Notes.FirstOrDefault(n => n.Id == savedId);
         }
         Toast(Loc.T("Poznámka uložená"));
     }
