@@ -58,9 +58,10 @@ public class CustomItemDetailPage : ContentPage
     private void Build()
     {
         var sec = Section;
-        // With the section gone, the page pops itself once it appears and leaves Content unset.
-        // The field lists stay empty and OnSave returns early because Section is null.
-        if (sec == null) { Appearing += async (_, _) => await Navigation.PopAsync(); return; }
+        // With the section gone, the page pops itself once it has been navigated to and leaves
+        // Content unset. The field lists stay empty and OnSave returns early because Section is
+        // null.
+        if (sec == null) { NavigatedTo += async (_, _) => await Navigation.PopAsync(); return; }
         var col = new VerticalStackLayout { Padding = new Thickness(16, 12), Spacing = 0 };
         void A(string label, View v) { col.Children.Add(CsUx.Lbl(label)); col.Children.Add(v);
             col.Children.Add(new BoxView { HeightRequest = 10, Color = Colors.Transparent }); }

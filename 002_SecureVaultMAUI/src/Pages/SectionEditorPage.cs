@@ -180,9 +180,9 @@ public class SectionEditorPage : ContentPage
     {
         if (_sectionId == null) { RenderFields(); return; }
         var sec = App.Vault.Load().CustomSections.FirstOrDefault(s => s.Id == _sectionId);
-        // An Id that no longer matches any section closes the editor, once it appears, without
-        // loading anything.
-        if (sec == null) { Appearing += async (_, _) => await Navigation.PopAsync(); return; }
+        // An Id that no longer matches any section closes the editor, once it has been navigated
+        // to, without loading anything.
+        if (sec == null) { NavigatedTo += async (_, _) => await Navigation.PopAsync(); return; }
         _name.Text = sec.Name;
         _icon.Text = sec.Icon;
         // A missing colour falls back to the first chip. A stored colour that is not one of the
