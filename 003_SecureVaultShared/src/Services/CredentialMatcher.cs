@@ -122,7 +122,7 @@ public static partial class CredentialMatcher
     public static IReadOnlyList<SecureVault.Shared.Models.PasswordEntry> Match(
         IEnumerable<SecureVault.Shared.Models.PasswordEntry> entries, Request req)
     {
-        string Key(SecureVault.Shared.Models.PasswordEntry? p) => p!.Id.ToString();
+        string Key(SecureVault.Shared.Models.PasswordEntry p) => p.Id.ToString();
         var list = entries as IReadOnlyList<SecureVault.Shared.Models.PasswordEntry>
             ?? entries.ToList();
 
@@ -132,7 +132,7 @@ public static partial class CredentialMatcher
         var requestHosts = new List<string>();
         if (!string.IsNullOrWhiteSpace(req.WebDomain))
         {
-            var d = RegistrableDomain(req.WebDomain!);
+            var d = RegistrableDomain(req.WebDomain);
             if (d is not null) requestHosts.Add(d);
         }
         if (req.IosServiceIdentifiers is not null)
@@ -149,13 +149,13 @@ public static partial class CredentialMatcher
         // and the iOS service-identifier paths. Preserves the
         // entries' input order so the popup list is stable
         // across calls.
-        var tier1 = new HashSet<string>();
+        var matched = new HashSet<string>();
         var results = new List<SecureVault.Shared.Models.PasswordEntry>();
         if (requestHosts.Count > 0)
         {
             foreach (var e in list)
             {
-                if (requestHosts.Any(host => HostMatchesDomain(e.Url, host)) && tier1.Add(Key(e)))
+                if (requestHosts.Any(host => HostMatchesDomain(e.Url, host)) && matched.Add(Key(e)))
                     results.Add(e);
             }
         }
@@ -168,7 +168,7 @@ public static partial class CredentialMatcher
         {
             foreach (var e in list)
             {
-                if (AndroidPackageMatchesDomain(req.AndroidPackage, e.Url) && tier1.Add(Key(e)))
+                if (AndroidPackageMatchesDomain(req.AndroidPackage, e.Url) && matched.Add(Key(e)))
                     results.Add(e);
             }
 
@@ -186,13 +186,13 @@ public static partial class CredentialMatcher
             {
                 foreach (var e in list)
                 {
-                    if (tier1.Contains(Key(e))) continue;
+                    if (matched.Contains(Key(e))) continue;
                     var titleLower = (e.Title ?? "").ToLowerInvariant();
                     var titleWords = titleLower
                         .Split(new[] { ' ', '-', '_', '.', '/', '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
                     if (titleWords.Any(w => w.Length >= 3 && pkgLabels.Contains(w)))
                     {
-                        if (tier1.Add(Key(e))) results.Add(e);
+                        if (matched.Add(Key(e))) results.Add(e);
                     }
                 }
             }

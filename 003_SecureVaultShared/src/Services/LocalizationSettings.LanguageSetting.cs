@@ -6,16 +6,10 @@ public static partial class Loc
 {
     private sealed class LanguageSetting
     {
-        private string? language;
-
         /// <summary>
         /// The JSON key is "Lang"; the property name itself never reaches the serialized form.
         /// </summary>
         [JsonPropertyName("Lang")]
-        public string? Language2
-        {
-            get => language;
-            set => language = value;
-        }
+        public string? Language { get; set; }
     }
 }

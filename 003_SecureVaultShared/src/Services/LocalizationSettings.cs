@@ -27,9 +27,9 @@ public static partial class Loc
         try
         {
             // The saved code is only used if it still appears in Available; an unknown or missing
-            // Language2 falls through to the system-language choice as if no file existed.
+            // Language falls through to the system-language choice as if no file existed.
             if (File.Exists(configPath)
-                && JsonSerializer.Deserialize<LanguageSetting>(File.ReadAllText(configPath)) is { Language2: { } l }
+                && JsonSerializer.Deserialize<LanguageSetting>(File.ReadAllText(configPath)) is { Language: { } l }
                 && Available.Any(x => x.Code == l))
             {
                 Language = l;
@@ -60,21 +60,21 @@ public static partial class Loc
             return;
         // Write failures are swallowed, so the chosen language still applies for this run but is
         // not kept.
-        try { AtomicFile.WriteAllText(configPath, JsonSerializer.Serialize(new LanguageSetting { Language2 = Language })); }
+        try { AtomicFile.WriteAllText(configPath, JsonSerializer.Serialize(new LanguageSetting { Language = Language })); }
         catch { }
     }
 
     /// <summary>Translate a stable key; unknown keys fall back to the key itself.</summary>
-    public static string T(string sk, params object[] args)
+    public static string T(string key, params object[] args)
     {
         // The default language never uses a translation map, so keys are returned as given.
         if (Language != Paths.DefaultLanguage && translations.TryGetValue(Language, out var map)
-            && map.TryGetValue(sk, out var s))
+            && map.TryGetValue(key, out var s))
         {
-            sk = s;
+            key = s;
         }
 
         // Without arguments the text is returned unformatted, so literal braces need no escaping.
-        return args.Length == 0 ? sk : string.Format(sk, args);
+        return args.Length == 0 ? key : string.Format(key, args);
     }
 }

@@ -32,8 +32,8 @@ public static class UpdateCheckService
 
     private sealed class UpdateManifest
     {
-        [JsonPropertyName("version")] public string? Version2 { get; set; }
-        [JsonPropertyName("downloadUrl")] public string? DownloadUrl2 { get; set; }
+        [JsonPropertyName("version")] public string? Version { get; set; }
+        [JsonPropertyName("downloadUrl")] public string? DownloadUrl { get; set; }
     }
 
     /// <summary>The program asking; the manifest is asked for that platform's release.</summary>
@@ -60,8 +60,8 @@ public static class UpdateCheckService
         {
             // Web defaults make property matching case-insensitive.
             var m = JsonSerializer.Deserialize<UpdateManifest>(manifestJson, new JsonSerializerOptions(JsonSerializerDefaults.Web));
-            if (m is null || string.IsNullOrWhiteSpace(m.Version2)) return null;
-            if (!Version.TryParse(m.Version2, out var latest)) return null;
+            if (m is null || string.IsNullOrWhiteSpace(m.Version)) return null;
+            if (!Version.TryParse(m.Version, out var latest)) return null;
 
             // Compare Major.Minor.Build only.
             var latest3 = new Version(latest.Major, latest.Minor, Math.Max(latest.Build, 0));
@@ -70,8 +70,8 @@ public static class UpdateCheckService
 
             return new UpdateInfo
             {
-                Version = m.Version2!,
-                DownloadUrl = string.IsNullOrWhiteSpace(m.DownloadUrl2) ? ManifestUrl : m.DownloadUrl2!,
+                Version = m.Version,
+                DownloadUrl = string.IsNullOrWhiteSpace(m.DownloadUrl) ? ManifestUrl : m.DownloadUrl,
             };
         }
         catch

@@ -40,8 +40,8 @@ public static class VaultBackupService
 
                 var manifest = new BackupManifest
                 {
-                    CreatedAtUtc2 = DateTime.UtcNow,
-                    IncludesFiles2 = includeFiles,
+                    CreatedAtUtc = DateTime.UtcNow,
+                    IncludesFiles = includeFiles,
                 };
                 using var manifestStream = archive.CreateEntry(ManifestEntryName, CompressionLevel.Optimal).Open();
                 JsonSerializer.Serialize(manifestStream, manifest);
@@ -84,7 +84,7 @@ public static class VaultBackupService
         if (manifest.BackupVersion > BackupVersion)
             throw new InvalidDataException("This backup was made by a newer version of Zalvetra and cannot be opened here.");
 
-        return new BackupInfo(manifest.CreatedAtUtc2, manifest.IncludesFiles2);
+        return new BackupInfo(manifest.CreatedAtUtc, manifest.IncludesFiles);
     }
 
     /// <summary>
@@ -175,9 +175,9 @@ public static class VaultBackupService
         public int BackupVersion { get; set; } = VaultBackupService.BackupVersion;
 
         [JsonPropertyName("CreatedAtUtc")]
-        public DateTime CreatedAtUtc2 { get; set; }
+        public DateTime CreatedAtUtc { get; set; }
 
         [JsonPropertyName("IncludesFiles")]
-        public bool IncludesFiles2 { get; set; }
+        public bool IncludesFiles { get; set; }
     }
 }

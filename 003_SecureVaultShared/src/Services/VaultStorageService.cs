@@ -286,9 +286,9 @@ public class VaultStorageService
         VaultData data;
         lock (_portableGate)
         {
-            if (_password is null || !VitalityIsEqual(_password, currentPassword))
+            if (_password is null || !PasswordEquals(_password, currentPassword))
                 throw new WrongPasswordException();
-            oldPw = _password!;
+            oldPw = _password;
             _password = newPassword.ToCharArray();
         }
         // Load returns the cache here, since a file read would need the old password.
@@ -305,7 +305,7 @@ public class VaultStorageService
     /// Both sides become UTF-8 bytes, compared in constant time and zeroed afterwards whatever the
     /// result.
     /// </summary>
-    private static bool VitalityIsEqual(char[] a, string b)
+    private static bool PasswordEquals(char[] a, string b)
     {
         var ba = System.Text.Encoding.UTF8.GetBytes(a);
         var bb = System.Text.Encoding.UTF8.GetBytes(b);
