@@ -9,14 +9,13 @@ public static class CsvService
 
     public static string Escape(string field)
     {
-        var f = field;
         // A leading tab keeps spreadsheets from reading the cell as a formula; Parse takes it off
         // again.
-        if (f.Length > 0 && Array.IndexOf(Risky, f[0]) >= 0) f = "\t" + f;   // neutralise spreadsheet formulas
+        if (field.Length > 0 && Array.IndexOf(Risky, field[0]) >= 0) field = "\t" + field;   // neutralise spreadsheet formulas
         // Quotes are doubled inside a quoted field, so a"b becomes "a""b".
-        return f.Contains(',') || f.Contains('"') || f.Contains('\n') || f.Contains('\r')
-            ? $"\"{f.Replace("\"", "\"\"")}\""
-            : f;
+        return field.Contains(',') || field.Contains('"') || field.Contains('\n') || field.Contains('\r')
+            ? $"\"{field.Replace("\"", "\"\"")}\""
+            : field;
     }
 
     public static string WriteRow(params string[] fields) => string.Join(",", fields.Select(Escape));

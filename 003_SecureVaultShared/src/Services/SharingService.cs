@@ -38,12 +38,12 @@ public static class SharingService
         string itemId = Guid.NewGuid().ToString("N");
         // 64 random bytes: the first 32 become the AES-256 key and the last 32 the HMAC key, so
         // one RSA wrap carries both.
-        byte[] itemKeyBundle = RandomNumberGenerator.GetBytes(64);
+        byte[] itemKeyBundle = RandomNumberGenerator.GetBytes(AesKeySize + HmacKeySize);
         byte[] iv = RandomNumberGenerator.GetBytes(IvSize);
         try
         {
-            byte[] aesKey = itemKeyBundle[..32];
-            byte[] hmacKey = itemKeyBundle[32..];
+            byte[] aesKey = itemKeyBundle[..AesKeySize];
+            byte[] hmacKey = itemKeyBundle[AesKeySize..];
 
             using var aes = Aes.Create();
             aes.Key = aesKey;
@@ -108,18 +108,18 @@ public static class SharingService
 
         try
         {
-            byte[] aesKey = itemKeyBundle[..32];
-            byte[] hmacKey = itemKeyBundle[32..];
+            byte[] aesKey = itemKeyBundle[..AesKeySize];
+            byte[] hmacKey = itemKeyBundle[AesKeySize..];
 
             byte[] combined = Convert.FromBase64String(item.CipherTextBase64);
             // Minimum is a 16-byte IV plus a 32-byte tag; an empty ciphertext still passes this
             // check and is then rejected by padding removal.
-            if (combined.Length < 16 + 32)
+            if (combined.Length < IvSize + TagSize)
                 throw new CryptographicException("Ciphertext too short.");
 
-            byte[] iv = combined[..16];
-            byte[] cipher = combined[16..^32];
-            byte[] tag = combined[^32..];
+            byte[] iv = combined[..IvSize];
+            byte[] cipher = combined[IvSize..^TagSize];
+            byte[] tag = combined[^TagSize..];
 
             // The tag is checked before decrypting so a tampered or relocated item fails here
             // instead of in padding removal.
