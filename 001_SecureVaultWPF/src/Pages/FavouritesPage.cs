@@ -37,8 +37,7 @@ public class FavouritesPage : Page
                 // SectionId matches no section are never shown.
                 foreach (var it in d.CustomItems.Where(i => i.SectionId == sec.Id && i.IsFavourite))
                 {
-                    var localIt = it;
-                    hits.Add(new VaultHit(sec.Name.ToUpperInvariant(), col, it.Title, it.Notes, () => HitNav.OpenCustom(this, localIt)));
+                    hits.Add(new VaultHit(sec.Name.ToUpperInvariant(), col, it.Title, it.Notes, () => HitNav.OpenCustom(this, it)));
                 }
             }
         }

@@ -180,14 +180,12 @@ public class GlobalSearchPage : Page
                     // skipped only when none of them contain f.
                     if (!has(it.Title, it.Notes) && !it.Tags.Any(t => t.Contains(f, StringComparison.OrdinalIgnoreCase))
                         && !it.Values.Values.Any(v => v.Contains(f, StringComparison.OrdinalIgnoreCase))) continue;
-                    // The closure captures this copy of the item, so each row opens its own item.
-                    var localIt = it;
                     // Custom hits take the section name in upper case as their kind and the
                     // section colour as accent; the subtitle is the tags as "#a  #b" when there
                     // are any, otherwise the notes.
                     hits.Add(new VaultHit(sec.Name.ToUpperInvariant(), col, it.Title,
                         it.Tags.Count > 0 ? string.Join("  ", it.Tags.Select(x => "#" + x)) : it.Notes,
-                        () => HitNav.OpenCustom(this, localIt)));
+                        () => HitNav.OpenCustom(this, it)));
                 }
             }
         }

@@ -44,7 +44,7 @@ public class PasswordHealthPage : Page
 
         // Duplicitné heslá
         var dups = passwords.Where(p => !string.IsNullOrEmpty(p.Password))
-            .Select(p => (ctx: p.Title, pwd: p.Password!))
+            .Select(p => (ctx: p.Title, pwd: p.Password))
             .Concat(customPwds)
             .ToList()
             .GroupBy(x => x.pwd)

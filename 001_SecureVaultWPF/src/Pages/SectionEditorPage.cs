@@ -72,8 +72,7 @@ public class SectionEditorPage : Page
                     ToolTip = Loc.T("Predvyplní názov, ikonu a polia – všetko sa dá potom upraviť")
                 };
                 b.SetResourceReference(FrameworkElement.StyleProperty, "BtnGhost");
-                var key = t.Key;
-                b.Click += (_, _) => ApplyTemplate(key);
+                b.Click += (_, _) => ApplyTemplate(t.Key);
                 tg.Children.Add(b);
             }
             panel.Children.Add(tg);
@@ -90,8 +89,7 @@ public class SectionEditorPage : Page
         {
             var ib = new Button { Content = icon, Width = 38, Height = 34, Margin = new Thickness(0, 0, 6, 6), Padding = new Thickness(0), FontSize = 15, ToolTip = Loc.T("Použiť túto ikonu") };
             ib.SetResourceReference(FrameworkElement.StyleProperty, "BtnGhost");
-            var ic = icon;
-            ib.Click += (_, _) => _iconBox.Text = ic;
+            ib.Click += (_, _) => _iconBox.Text = icon;
             presets.Children.Add(ib);
         }
         panel.Children.Add(CustomUx.Muted(Loc.T("IKONA"), 4));
@@ -103,7 +101,6 @@ public class SectionEditorPage : Page
         var colors = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 16) };
         foreach (var hex in ChipColors)
         {
-            var c = hex;
             var b = new Border
             {
                 Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
@@ -111,7 +108,7 @@ public class SectionEditorPage : Page
                 Margin = new Thickness(0, 0, 10, 0), Cursor = System.Windows.Input.Cursors.Hand, BorderThickness = new Thickness(2)
             };
             b.SetResourceReference(Border.BorderBrushProperty, "BorderLight");
-            b.MouseLeftButtonDown += (_, _) => SelectColor(c);
+            b.MouseLeftButtonDown += (_, _) => SelectColor(hex);
             _chipBorders[hex] = b;
             colors.Children.Add(b);
         }
@@ -142,13 +139,12 @@ public class SectionEditorPage : Page
         var addMenu = new ContextMenu();
         foreach (var (ct, label, desc) in FieldTypeCatalog)
         {
-            var ctype = ct;
             var mi = new MenuItem { Header = BuildTypeMenuHeader(Loc.T(label), Loc.T(desc)) };
             mi.Click += (_, _) =>
             {
                 // A new field starts with its type's default label and is added at the bottom. It
                 // goes into _rows only and is not saved until OnSave.
-                _rows.Add(new FieldRow(new CustomFieldDef { Type = ctype, Label = DefaultFieldLabel(ctype) }, this));
+                _rows.Add(new FieldRow(new CustomFieldDef { Type = ct, Label = DefaultFieldLabel(ct) }, this));
                 RenderFields();
                 ScrollToBottom();
             };
@@ -437,7 +433,7 @@ public class SectionEditorPage : Page
         if (!ThemedDialog.Confirm(Window.GetWindow(this), Loc.T("Zmazať sekciu „{0}“ aj s jej {1} položkami? Nedá sa vrátiť späť.", sec?.Name ?? "", cnt), Loc.T("Zmazať sekciu"), null, danger: true)) return;
         // Deleting the section and its items is left to CustomItemOps. This page only closes the
         // view afterwards.
-        await CustomItemOps.DeleteSectionAsync(_sectionId!.Value);
+        await CustomItemOps.DeleteSectionAsync(_sectionId.Value);
         (Window.GetWindow(this) as MainWindow)?.CloseDeletedSection();
     }
 
@@ -555,20 +551,20 @@ public class SectionEditorPage : Page
             _down = MiniBtn("↓", Loc.T("Presunúť pole nižšie"), () => _owner.MoveRow(this, 1));
             var del = new Wpf.Button { Content = Loc.T("Odstrániť"), Height = 30, Padding = new Thickness(12, 0, 12, 0), FontSize = 11, Margin = new Thickness(8, 0, 0, 0), ToolTip = Loc.T("Odstrániť toto pole zo sekcie") };
             del.SetResourceReference(FrameworkElement.StyleProperty, "BtnGhost");
-            del.Foreground = (Brush)System.Windows.Application.Current.FindResource("Red")!;
+            del.Foreground = (Brush)System.Windows.Application.Current.FindResource("Red");
             del.Click += (_, _) => _owner.RemoveRow(this);
 
             var actions = new Grid { Margin = new Thickness(0, 8, 0, 0) };
             actions.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             actions.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             actions.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var rghtSide = new StackPanel { Orientation = Orientation.Horizontal };
-            rghtSide.Children.Add(_up);
-            rghtSide.Children.Add(_down);
-            rghtSide.Children.Add(del);
-            Grid.SetColumn(rghtSide, 2);
+            var rightSide = new StackPanel { Orientation = Orientation.Horizontal };
+            rightSide.Children.Add(_up);
+            rightSide.Children.Add(_down);
+            rightSide.Children.Add(del);
+            Grid.SetColumn(rightSide, 2);
             actions.Children.Add(_required);
-            actions.Children.Add(rghtSide);
+            actions.Children.Add(rightSide);
 
             // Možnosti výberu
             _options = new PlaceholderTextBox

@@ -87,10 +87,10 @@ public static class TrayIconService
     public static void ShowMainWindow()
     {
         // Ak je trezor odomknutý, zobraz hlavné okno (ak existuje); inak aspoň login okno
-        var main = App.Vault.IsUnlocked ? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<Window>(System.Windows.Application.Current.Windows), w => w is SecureVault.WPF.Views.MainWindow) : null;
+        var main = App.Vault.IsUnlocked ? System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w is SecureVault.WPF.Views.MainWindow) : null;
         // When locked, an open main window is ignored and the login window is shown or created
         // instead.
-        var win = main ?? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<Window>(System.Windows.Application.Current.Windows), w => w is LoginWindow);
+        var win = main ?? System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w is LoginWindow);
 
         if (win == null)
             win = new LoginWindow();
@@ -107,7 +107,7 @@ public static class TrayIconService
         App.Vault.Lock();
         // ToList snapshots the window collection because closing windows changes it during
         // iteration.
-        foreach (var w in System.Linq.Enumerable.OfType<Window>(System.Windows.Application.Current.Windows).ToList()) w.Close();
+        foreach (var w in System.Windows.Application.Current.Windows.OfType<Window>().ToList()) w.Close();
         new LoginWindow().Show();
     }
 

@@ -48,14 +48,14 @@ namespace SecureVault.WPF.Views
             if (_isForgotMode)
             {
                 TitleTb.Text = Loc.T("Obnoviť heslo");
-                ((System.Windows.Controls.ContentControl)SubmitBtn).Content = Loc.T("Poslať odkaz na obnovenie");
-                ((System.Windows.Controls.ContentControl)ToggleModeBtn).Content = Loc.T("Späť na prihlásenie");
+                SubmitBtn.Content = Loc.T("Poslať odkaz na obnovenie");
+                ToggleModeBtn.Content = Loc.T("Späť na prihlásenie");
             }
             else
             {
                 TitleTb.Text = _isRegisterMode ? Loc.T("Vytvoriť Business účet") : Loc.T("Prihlásenie do Business účtu");
-                ((System.Windows.Controls.ContentControl)SubmitBtn).Content = _isRegisterMode ? Loc.T("Vytvoriť účet") : Loc.T("Prihlásiť sa");
-                ((System.Windows.Controls.ContentControl)ToggleModeBtn).Content = _isRegisterMode
+                SubmitBtn.Content = _isRegisterMode ? Loc.T("Vytvoriť účet") : Loc.T("Prihlásiť sa");
+                ToggleModeBtn.Content = _isRegisterMode
                     ? Loc.T("Už mám účet — prihlásiť sa")
                     : Loc.T("Nemám účet — vytvoriť nový");
             }
@@ -80,7 +80,7 @@ namespace SecureVault.WPF.Views
             if (_isForgotMode)
             {
                 SubmitBtn.IsEnabled = false;
-                ((System.Windows.Controls.ContentControl)SubmitBtn).Content = Loc.T("Prosím čakajte…");
+                SubmitBtn.Content = Loc.T("Prosím čakajte…");
                 try
                 {
                     await App.License.ForgotPasswordAsync(email);
@@ -92,7 +92,7 @@ namespace SecureVault.WPF.Views
                 {
                     _submitting = false;
                     SubmitBtn.IsEnabled = true;
-                    ((System.Windows.Controls.ContentControl)SubmitBtn).Content = Loc.T("Poslať odkaz na obnovenie");
+                    SubmitBtn.Content = Loc.T("Poslať odkaz na obnovenie");
                 }
                 return;
             }
@@ -101,7 +101,7 @@ namespace SecureVault.WPF.Views
             if (pass.Length < 8) { ShowErr(Loc.T("Minimálne 8 znakov.")); _submitting = false; return; }
 
             SubmitBtn.IsEnabled = false;
-            ((System.Windows.Controls.ContentControl)SubmitBtn).Content = Loc.T("Prosím čakajte…");
+            SubmitBtn.Content = Loc.T("Prosím čakajte…");
             try
             {
                 bool success;
@@ -126,7 +126,7 @@ namespace SecureVault.WPF.Views
             {
                 _submitting = false;
                 SubmitBtn.IsEnabled = true;
-                ((System.Windows.Controls.ContentControl)SubmitBtn).Content = _isRegisterMode ? Loc.T("Vytvoriť účet") : Loc.T("Prihlásiť sa");
+                SubmitBtn.Content = _isRegisterMode ? Loc.T("Vytvoriť účet") : Loc.T("Prihlásiť sa");
             }
         }
 
