@@ -72,11 +72,11 @@ public class CardDetailView : UserControl
         L(Loc.T("ČÍSLO KARTY"),_num);
         // CVV row
         var cvvRow=new StackPanel{Orientation=Orientation.Horizontal};
-        cvvRow.Children.Add(Lbl2("MM"));cvvRow.Children.Add(_month);
+        cvvRow.Children.Add(InlineLbl("MM"));cvvRow.Children.Add(_month);
         cvvRow.Children.Add(new TextBlock{Text="/",VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(8,0,8,0)});
         cvvRow.Children.Add(_year);
         cvvRow.Children.Add(new Border{Width=16});
-        cvvRow.Children.Add(Lbl2("CVV"));cvvRow.Children.Add(_cvv);
+        cvvRow.Children.Add(InlineLbl("CVV"));cvvRow.Children.Add(_cvv);
         _cvv.Width=80;
         L(Loc.T("PLATNOSŤ / CVV"),cvvRow);
         L(Loc.T("POZNÁMKY"),_notes);
@@ -145,7 +145,7 @@ public class CardDetailView : UserControl
             // If the card has vanished from the reloaded vault, nothing is changed or logged, but
             // the vault is still saved and the host is still told the id was saved.
             var u = vault.Cards.FirstOrDefault(c => c.Id == _card.Id);
-            if(null != u)
+            if(u!=null)
             {
                 u.CardholderName=_name.Text.Trim();u.CardNumber=_num.Text.Trim();
                 u.ExpiryMonth=_month.Text;u.ExpiryYear=_year.Text;u.Cvv=_cvv.Password;u.CardType=type;u.Notes=_notes.Text.Trim();u.UpdatedAt=DateTime.UtcNow;
@@ -173,7 +173,7 @@ public class CardDetailView : UserControl
 
     private static Controls.PlaceholderTextBox MkTb(string ph) => new(){Height=40,PlaceholderText=ph};
     private static TextBlock Lbl(string t) { var x = new TextBlock { Text = t, FontSize = 10, FontWeight = FontWeights.SemiBold }; x.Margin = new Thickness(0, 0, 0, 5); x.SetResourceReference(TextBlock.ForegroundProperty, "TextMuted"); return x; }
-    private static TextBlock Lbl2(string t)
+    private static TextBlock InlineLbl(string t)
     {
         var x = new TextBlock { Text = t };
         x.VerticalAlignment = VerticalAlignment.Center;
