@@ -23,7 +23,7 @@ public class StrToColor : IValueConverter
 /// Maps password strength to a display colour from red to strong green. Values of any other type,
 /// and unknown enum values, get the muted text colour.
 /// </summary>
-public class StrToStrColor : IValueConverter
+public class StrengthToColor : IValueConverter
 {
     public object Convert(object? v, Type t, object? p, CultureInfo c)
         => v is SecureVault.Shared.Models.PasswordStrength s

@@ -483,15 +483,15 @@ public class CustomItemDetailPage : ContentPage
             var stored = Guid.NewGuid().ToString("N") + ".svenc";
             await Task.Run(() => App.Vault.EncryptIntoVault(picked.FullPath, System.IO.Path.Combine(App.Vault.FilesDirectory, stored)));
             var data = App.Vault.Load();
-            var team = data.CustomItems.FirstOrDefault(IsCurrent);
+            var item = data.CustomItems.FirstOrDefault(IsCurrent);
             // If the item was removed from the vault meanwhile, the encrypted file stays in
             // FilesDirectory with no FileEntry.
-            if (team == null) return;
+            if (item == null) return;
             var fe = new FileEntry { OriginalName = info.Name, StoredName = stored, SizeBytes = info.Length };
             data.Files.Add(fe);
-            team.AttachmentIds.Add(fe.Id);
-            team.UpdatedAt = DateTime.UtcNow;
-            App.Vault.Log(data, "CustomItemAttachmentAdded", team.Title + ": " + info.Name);
+            item.AttachmentIds.Add(fe.Id);
+            item.UpdatedAt = DateTime.UtcNow;
+            App.Vault.Log(data, "CustomItemAttachmentAdded", item.Title + ": " + info.Name);
             await App.Vault.SaveAsync(data);
             RefreshAttachments();
             await Toasty.Show(Loc.T("Zašifrované: {0}", info.Name));
@@ -505,12 +505,12 @@ public class CustomItemDetailPage : ContentPage
         var ok = await DisplayAlert(Loc.T("Zmazať?"), Loc.T("Zmazať prílohu „{0}“?", fe.OriginalName), Loc.T("Zmazať"), Loc.T("Zrušiť"));
         if (!ok) return;
         var data = App.Vault.Load();
-        var team = data.CustomItems.FirstOrDefault(IsCurrent);
+        var item = data.CustomItems.FirstOrDefault(IsCurrent);
         try { SecureDelete.Wipe(System.IO.Path.Combine(App.Vault.FilesDirectory, fe.StoredName)); } catch {}
         data.Files.RemoveAll(x => x.Id == fe.Id);
         data.Deletions.Add(new DeletionRecord { EntryId = fe.Id });
-        team?.AttachmentIds.Remove(fe.Id);
-        if (team != null) team.UpdatedAt = DateTime.UtcNow;
+        item?.AttachmentIds.Remove(fe.Id);
+        if (item != null) item.UpdatedAt = DateTime.UtcNow;
         App.Vault.Log(data, "CustomItemAttachmentDeleted", fe.OriginalName);
         await App.Vault.SaveAsync(data);
         _item.AttachmentIds.Remove(fe.Id);
@@ -589,16 +589,14 @@ public class CustomItemDetailPage : ContentPage
     private void RefreshHistory()
     {
         _historyHost.Children.Clear();
-        var team = _item == null ? null : App.Vault.Load().CustomItems.FirstOrDefault(i => i.Id == _item.Id);
+        var item = _item == null ? null : App.Vault.Load().CustomItems.FirstOrDefault(i => i.Id == _item.Id);
         // The saved vault copy is preferred so the list reflects the latest history. Entries are
         // shown newest first, 20 at most, although up to 30 are kept.
-        foreach (var h in (team?.History ?? _item?.History ?? new List<CustomItemHistoryEntry>()).AsEnumerable().Reverse().Take(20))
+        foreach (var h in (item?.History ?? _item?.History ?? new List<CustomItemHistoryEntry>()).AsEnumerable().Reverse().Take(20))
         {
             var l = new Label { Text = $"🕓  {h.ChangedAt.ToLocalTime():dd.MM.yyyy HH:mm}  ·  {h.Title}", FontSize = 11, TextColor = Theme.TextSec, LineBreakMode = LineBreakMode.TailTruncation, VerticalOptions = LayoutOptions.Center };
             var restore = new Button { Text = Loc.T("Obnoviť"), FontSize = 11, BackgroundColor = Theme.BgElevated, TextColor = Theme.TextSec, CornerRadius = 8, HeightRequest = 30, Padding = new Thickness(10, 0) };
-            // The entry is copied into a local so each button restores its own snapshot.
-            var snap = h;
-            restore.Clicked += (_, _) => RestoreSnapshot(snap);
+            restore.Clicked += (_, _) => RestoreSnapshot(h);
             var row = new Grid { ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, Margin = new Thickness(0,2) };
             row.Add(l, 0, 0); row.Add(restore, 1, 0);
             _historyHost.Children.Add(row);
@@ -624,8 +622,8 @@ public class CustomItemDetailPage : ContentPage
         var ok = await DisplayAlert(Loc.T("Vymazať históriu"), Loc.T("Vymazať celú históriu zmien tejto položky? Staré hodnoty vrátane hesiel sa natrvalo odstránia z trezoru. Nedá sa vrátiť späť."), Loc.T("Vymazať históriu"), Loc.T("Zrušiť"));
         if (!ok) return;
         var data = App.Vault.Load();
-        var team = data.CustomItems.FirstOrDefault(i => i.Id == _item.Id);
-        if (team != null) { team.History.Clear(); team.UpdatedAt = DateTime.UtcNow; }
+        var item = data.CustomItems.FirstOrDefault(i => i.Id == _item.Id);
+        if (item != null) { item.History.Clear(); item.UpdatedAt = DateTime.UtcNow; }
         // The in-memory item is cleared too, so RefreshHistory's fallback to _item.History cannot
         // show removed entries.
         _item.History.Clear();

@@ -165,7 +165,7 @@ public class PasswordDetailPage : ContentPage
         var db=App.Vault.Load();
         if(_entry==null)
         {
-            db.Passwords.Add(new PasswordEntry{Title=title,Username=_user.Text?.Trim()??"",Password=pwd,Url=_url.Text?.Trim()??"",Notes=_notes.Text?.Trim()??"",TotpSecret=_totp.Text?.Trim()??"",Strength=CryptoService.AnalyzePassword(pwd).Item1});
+            db.Passwords.Add(new PasswordEntry{Title=title,Username=_user.Text?.Trim()??"",Password=pwd,Url=_url.Text?.Trim()??"",Notes=_notes.Text?.Trim()??"",TotpSecret=_totp.Text?.Trim()??"",Strength=CryptoService.AnalyzePassword(pwd).Strength});
             App.Vault.Log(db, "PasswordCreated", title);
         }
         else
@@ -181,7 +181,7 @@ public class PasswordDetailPage : ContentPage
                 // edit.
                 if(p.Password!=pwd)p.History.Add(new PasswordHistoryEntry{Password=p.Password});
                 p.Title=title;p.Username=_user.Text?.Trim()??"";p.Password=pwd;p.Url=_url.Text?.Trim()??"";p.Notes=_notes.Text?.Trim()??"";
-                p.TotpSecret=_totp.Text?.Trim()??"";p.UpdatedAt=DateTime.UtcNow;p.Strength=CryptoService.AnalyzePassword(pwd).Item1;
+                p.TotpSecret=_totp.Text?.Trim()??"";p.UpdatedAt=DateTime.UtcNow;p.Strength=CryptoService.AnalyzePassword(pwd).Strength;
                 App.Vault.Log(db, "PasswordUpdated", title);
             }
         }

@@ -32,18 +32,18 @@ public class PasswordsListPage : ContentPage
             url.SetBinding(Label.TextProperty, "Url");
             // Strength dot
             var dot = new BoxView { WidthRequest=8, HeightRequest=8, CornerRadius=4, VerticalOptions=LayoutOptions.Center };
-            dot.SetBinding(BoxView.ColorProperty,new Binding("Strength",converter:new StrToStrColor()));
+            dot.SetBinding(BoxView.ColorProperty,new Binding("Strength",converter:new StrengthToColor()));
 
             var card = new Border
             {
-                Content = GridPlacement.At(new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } },
-                    new VerticalStackLayout { Spacing = 2, Children = { title, user, url } }, 0, 0),
+                Content = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } }
+                    .At(new VerticalStackLayout { Spacing = 2, Children = { title, user, url } }, 0, 0),
                 StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 12 }, StrokeThickness = 1,
                 Stroke = Theme.BorderCol, BackgroundColor = Theme.BgCard, Margin = new Thickness(0,0,0,8),
                 Shadow = Theme.CardShadow,
                 Padding = new Thickness(14, 12)
             };
-            GridPlacement.At((Grid)card.Content, dot, 1, 0);
+            ((Grid)card.Content).At(dot, 1, 0);
 
             var swipe = new SwipeView
             {
@@ -88,11 +88,11 @@ public class PasswordsListPage : ContentPage
         var grid = new Grid { RowDefinitions = new RowDefinitionCollection {
             new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star)
         }};
-        GridPlacement.At(grid, Ui.SearchField(_search), 0, 0);
+        grid.At(Ui.SearchField(_search), 0, 0);
         var wrap = new Grid();
         wrap.Children.Add(refresh);
         wrap.Children.Add(fab);
-        GridPlacement.At(grid, wrap, 0, 1);
+        grid.At(wrap, 0, 1);
         Content = grid;
     }
 
@@ -113,7 +113,7 @@ public class PasswordsListPage : ContentPage
                 : list.Where(p => p.Title.Contains(f, StringComparison.OrdinalIgnoreCase)
                                || p.Username.Contains(f, StringComparison.OrdinalIgnoreCase)).ToList();
         }
-        catch (Exception ex) { _ = ex; await DisplayAlert(Loc.T("Chyba"), Loc.T("Nepodarilo sa načítať heslá z trezoru."), "OK"); }
+        catch (Exception) { await DisplayAlert(Loc.T("Chyba"), Loc.T("Nepodarilo sa načítať heslá z trezoru."), "OK"); }
     }
 
     async void DeletePassword(PasswordEntry p)

@@ -92,13 +92,13 @@ public class SettingsPage : ContentPage
             Theme.Mode,
             async tag => { Theme.SetMode(tag); await DisplayAlert("", Loc.T("Zmena motívu sa prejaví po reštarte appky."), "OK"); });
 
-        // The row's getter is discarded through Item1 because the language is applied immediately
-        // in the callback and never read back on save.
+        // Only the row is kept: the language is applied immediately in the callback and never read
+        // back on save.
         var langRow = SelectRow(
             Loc.T("Jazyk"),
             Loc.Available.Select(a => (a.Code, a.Native)).ToArray(),
             Loc.Language,
-            async tag => { Loc.SetLanguage(tag); await DisplayAlert("", Loc.T("Zmena jazyka sa prejaví po reštarte appky."), "OK"); }).Item1;
+            async tag => { Loc.SetLanguage(tag); await DisplayAlert("", Loc.T("Zmena jazyka sa prejaví po reštarte appky."), "OK"); }).row;
 
         // These defaults are used when the vault cannot be loaded; they must match tags in the
         // option lists below, otherwise SelectRow falls back to the first item.
@@ -297,9 +297,6 @@ public class SettingsPage : ContentPage
         // returns from system settings.
         RefreshAutofillState();
 
-        var autofillNote = _autofillNote;
-        var autofillBtn = _autofillBtn;
-
         _businessCard = BuildBusinessCard();
         _syncCard = BuildSyncCard();
 
@@ -316,7 +313,7 @@ public class SettingsPage : ContentPage
                 saveBtn,
                 pwdCard,
                 bioSetBtn, bioRmBtn,
-                Sec(Loc.T("AUTOFILL")), autofillNote, autofillBtn,
+                Sec(Loc.T("AUTOFILL")), _autofillNote, _autofillBtn,
                 Sec(Loc.T("DÁTA")),
                 importBtn, exportBtn, healthBtn, auditBtn, backupBtn, restoreBtn,
                 Sec(Loc.T("BUSINESS")),
@@ -427,7 +424,7 @@ public class SettingsPage : ContentPage
             var merged = App.Vault.Load();
             // The remote version is sent as the expected version for optimistic concurrency; null
             // means no remote copy exists yet.
-            long? expectedVersion = pulled.ExistsRemotely ? pulled.Version : (long?)null;
+            long? expectedVersion = pulled.ExistsRemotely ? pulled.Version : null;
 
             if (pulled.ExistsRemotely && pulled.CipherTextBase64 != null)
             {
