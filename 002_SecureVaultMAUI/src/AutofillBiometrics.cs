@@ -53,7 +53,7 @@ internal static class AutofillBiometrics
         {
             // IsUnlocked is read again after Unlock, so true is returned only when the vault
             // really opened.
-            App.Vault.Unlock(pw!);
+            App.Vault.Unlock(pw);
             return App.Vault.IsUnlocked;
         }
         catch (System.Security.Cryptography.CryptographicException)

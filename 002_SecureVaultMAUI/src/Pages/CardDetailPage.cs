@@ -85,15 +85,15 @@ public class CardDetailPage : ContentPage
                 Lbl(Loc.T("TYP KARTY")), Wrap(_type),
                 Lbl(Loc.T("ČÍSLO KARTY")), Wrap(_num),
                 Lbl(Loc.T("PLATNOSŤ")),
-                GridPlacement.At(GridPlacement.At(GridPlacement.At(new Grid
+                new Grid
                 {
                     ColumnDefinitions = new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star)),
                     ColumnSpacing = 8,
                     Margin = new Thickness(0, 0, 0, 10),
-                }, Ui.Field(_month, 0), 0, 0),
-                    new Label { Text = "/", VerticalOptions = LayoutOptions.Center,
-                        HorizontalOptions = LayoutOptions.Center, TextColor = Theme.TextSec }, 1, 0),
-                    Ui.Field(_year, 0), 2, 0),
+                }.At(Ui.Field(_month, 0), 0, 0)
+                    .At(new Label { Text = "/", VerticalOptions = LayoutOptions.Center,
+                        HorizontalOptions = LayoutOptions.Center, TextColor = Theme.TextSec }, 1, 0)
+                    .At(Ui.Field(_year, 0), 2, 0),
                 Lbl("CVV"), Wrap(_cvv),
                 Lbl(Loc.T("POZNÁMKY")), Wrap(_notes),
                 copyBtn,

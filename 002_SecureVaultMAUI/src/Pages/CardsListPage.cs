@@ -89,7 +89,7 @@ public class CardsListPage : ContentPage
             // every load.
             _cv.ItemsSource = App.Vault.Load().Cards.OrderBy(c => c.CardholderName).ToList();
         }
-        catch (Exception ex) { _ = ex; await DisplayAlert(Loc.T("Chyba"), Loc.T("Nepodarilo sa načítať karty z trezoru."), "OK"); }
+        catch (Exception) { await DisplayAlert(Loc.T("Chyba"), Loc.T("Nepodarilo sa načítať karty z trezoru."), "OK"); }
     }
 
     private async void DeleteCard(CardEntry c)

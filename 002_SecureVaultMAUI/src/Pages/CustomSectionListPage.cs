@@ -87,8 +87,8 @@ public class CustomSectionListPage : ContentPage {
         var root = new Grid {
             RowDefinitions = { new(GridLength.Auto), new(GridLength.Auto), new(GridLength.Star) },
         };
-        var top = GridPlacement.At(GridPlacement.At(root, Ui.SearchField(_search), 0, 0), _tagScroll, 0, 1);
-        Content = GridPlacement.At(top, new Grid { Children = { refresh, _empty, add } }, 0, 2);
+        var top = root.At(Ui.SearchField(_search), 0, 0).At(_tagScroll, 0, 1);
+        Content = top.At(new Grid { Children = { refresh, _empty, add } }, 0, 2);
     }
 
     protected override void OnAppearing() {
@@ -139,10 +139,9 @@ public class CustomSectionListPage : ContentPage {
             var on = string.Equals(tag, _activeTag, StringComparison.OrdinalIgnoreCase);
             var b = new Button { Text = "#" + tag, FontSize = 11, HeightRequest = 30, Padding = new Thickness(10, 0), CornerRadius = 8,
                 BackgroundColor = on ? Theme.Blue : Theme.BgElevated, TextColor = on ? Colors.White : Theme.TextSec };
-            var captured = tag;
             // on is captured per button, so clicking the active tag turns the filter off and
             // clicking another tag selects it.
-            b.Clicked += (_, _) => { _activeTag = on ? null : captured; Load(_search.Text); };
+            b.Clicked += (_, _) => { _activeTag = on ? null : tag; Load(_search.Text); };
             _tagBar.Children.Add(b);
         }
     }

@@ -68,7 +68,7 @@ public class FilesListPage : ContentPage
         {
             RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) }
         };
-        Content = GridPlacement.At(GridPlacement.At(GridPlacement.At(grid, _stats, 0, 0), refresh, 0, 1), addBtn, 0, 2);
+        Content = grid.At(_stats, 0, 0).At(refresh, 0, 1).At(addBtn, 0, 2);
     }
 
     protected override void OnAppearing() { base.OnAppearing(); Reload(); }

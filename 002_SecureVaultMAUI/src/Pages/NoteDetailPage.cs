@@ -53,14 +53,12 @@ public class NoteDetailPage : ContentPage
         var colorRow = new HorizontalStackLayout { Spacing = 8 };
         foreach (var c in new[] { "#4F8EF7", "#34D399", "#F87171", "#A78BFA", "#FB923C", "#8892A4" })
         {
-            // Copies the loop value for the tap command so each swatch sets its own colour.
-            var col = c;
             colorRow.Children.Add(new BoxView
             {
                 Color = Color.FromArgb(c),
                 WidthRequest = 24, HeightRequest = 24,
                 CornerRadius = 12,
-                GestureRecognizers = { new TapGestureRecognizer { Command = new Command(() => _color = col) } }
+                GestureRecognizers = { new TapGestureRecognizer { Command = new Command(() => _color = c) } }
             });
         }
 

@@ -68,10 +68,9 @@ public class NotesListPage : ContentPage
             date.SetBinding(Label.TextProperty, "UpdatedAt", stringFormat: "{0:dd.MM.yyyy}");
 
             // The narrow first column holds the coloured bar; the star column gets the text stack.
-            var grid = GridPlacement.At(
-                new Grid { ColumnDefinitions = { new ColumnDefinition(6), new ColumnDefinition(GridLength.Star) } },
-                bar, 0, 0);
-            border.Content = GridPlacement.At(grid,
+            var grid = new Grid { ColumnDefinitions = { new ColumnDefinition(6), new ColumnDefinition(GridLength.Star) } }
+                .At(bar, 0, 0);
+            border.Content = grid.At(
                 new VerticalStackLayout
                 {
                     Spacing = 3, Margin = new Thickness(10, 0, 0, 0),
@@ -119,12 +118,12 @@ public class NotesListPage : ContentPage
         };
         fab.Clicked += async (_, _) => await Navigation.PushAsync(new NoteDetailPage(null));
 
-        var layout = GridPlacement.At(new Grid
+        var layout = new Grid
         {
             RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) }
-        }, Services.Ui.SearchField(_search), 0, 0);
+        }.At(Services.Ui.SearchField(_search), 0, 0);
 
-        Content = GridPlacement.At(layout, new Grid
+        Content = layout.At(new Grid
         {
             Children = { refresh, fab }
         }, 0, 1);
@@ -150,9 +149,8 @@ public class NotesListPage : ContentPage
                 : notes.Where(n => n.Title.Contains(f, StringComparison.OrdinalIgnoreCase) ||
                                    n.Content.Contains(f, StringComparison.OrdinalIgnoreCase)).ToList();
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             await DisplayAlert(Loc.T("Chyba"), Loc.T("Nepodarilo sa načítať poznámky z trezoru."), "OK");
         }
     }

@@ -71,9 +71,8 @@ public class SectionEditorPage : ContentPage
             var tpl = new HorizontalStackLayout { Spacing = 8 };
             foreach (var t in CustomSectionTemplates.All)
             {
-                var key = t.Key;
                 var b = new Button { Text = $"{t.Icon}  {Loc.T(t.Name)}", FontSize = 12, BackgroundColor = Theme.BgElevated, TextColor = Theme.TextSec, CornerRadius = 8, HeightRequest = 38, Padding = new Thickness(12, 0) };
-                b.Clicked += (_, _) => ApplyTemplate(key);
+                b.Clicked += (_, _) => ApplyTemplate(t.Key);
                 tpl.Children.Add(b);
             }
             stack.Children.Add(new ScrollView { Orientation = ScrollOrientation.Horizontal, Content = tpl, Margin = new Thickness(0, 0, 0, 14) });
@@ -95,10 +94,9 @@ public class SectionEditorPage : ContentPage
         var iconRow = new HorizontalStackLayout { Spacing = 6 };
         foreach (var p in IconPresets)
         {
-            var ic = p;
             var b = new Button { Text = p, FontSize = 16, BackgroundColor = Theme.BgElevated, TextColor = Theme.TextPri, CornerRadius = 8, WidthRequest = 44, HeightRequest = 40, Padding = new Thickness(0) };
             // A preset icon overwrites whatever is typed in the icon field.
-            b.Clicked += (_, _) => _icon.Text = ic;
+            b.Clicked += (_, _) => _icon.Text = p;
             iconRow.Children.Add(b);
         }
         stack.Children.Add(CsUx.Lbl(Loc.T("IKONA")));
@@ -110,7 +108,6 @@ public class SectionEditorPage : ContentPage
         var colorRow = new HorizontalStackLayout { Spacing = 10, Margin = new Thickness(0, 4, 0, 16) };
         foreach (var h in ChipColors)
         {
-            var cc = h;
             var inner = new BoxView { Color = Microsoft.Maui.Graphics.Color.FromArgb(h), WidthRequest = 26, HeightRequest = 26, CornerRadius = 13 };
             var ch = new Border
             {
@@ -118,7 +115,7 @@ public class SectionEditorPage : ContentPage
                 StrokeThickness = 2, Stroke = Colors.Transparent, Padding = 2,
                 Content = inner
             };
-            ch.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => SelectColor(cc)) });
+            ch.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => SelectColor(h)) });
             // Chips are keyed by hex string, and SelectColor compares against these keys exactly.
             _chip[h] = ch;
             colorRow.Children.Add(ch);

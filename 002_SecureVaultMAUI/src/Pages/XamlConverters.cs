@@ -26,9 +26,9 @@ public class FileSizeConv : IValueConverter {
             else if (bytes < 1_048_576)
                 return $"{bytes/1024d:F1} KB";
             else if (bytes < 1_024L * 1_048_576)
-                return $"{(double)bytes/1.048576e6:F1} MB";
+                return $"{bytes/1.048576e6:F1} MB";
             else
-                return $"{(double)bytes/1.073741824e9:F2} GB";
+                return $"{bytes/1.073741824e9:F2} GB";
         }
         return v;
     }
