@@ -34,7 +34,7 @@ public class AutofillUnlockActivity : AppCompatActivity
     /// </summary>
     private AutofillId? UserField => Intent?.GetParcelableExtra("userFieldId") as AutofillId;
     private AutofillId? PwdField  => Intent?.GetParcelableExtra("pwdFieldId") as AutofillId;
-    private string PackageName_   => Intent?.GetStringExtra("packageName") ?? "";
+    private string TargetPackage  => Intent?.GetStringExtra("packageName") ?? "";
     private string? WebDomain     => Intent?.GetStringExtra("webDomain");
 
     protected override void OnCreate(Android.OS.Bundle? savedInstanceState)
@@ -154,7 +154,7 @@ public class AutofillUnlockActivity : AppCompatActivity
     {
         // Builds the response for the original field IDs so the framework fills the fields behind
         // this overlay.
-        ReturnResponse(await SecureVaultAutofillService.BuildFillResponseForAsync(this, UserField, PwdField, PackageName_, WebDomain));
+        ReturnResponse(await SecureVaultAutofillService.BuildFillResponseForAsync(this, UserField, PwdField, TargetPackage, WebDomain));
     }
 
     // ----- Failsafe: pick-from-list when already unlocked -----

@@ -46,7 +46,7 @@ public class SecureVaultAutofillService : AutofillService
             }
 
             var pkg = structure?.ActivityComponent?.PackageName
-                      ?? (this as Context)?.PackageName ?? "";
+                      ?? PackageName ?? "";
 
             // Locked vault: the whole response requires unlocking first.
             if (!App.Vault.IsUnlocked)
@@ -81,7 +81,7 @@ public class SecureVaultAutofillService : AutofillService
             if (string.IsNullOrWhiteSpace(password)) { callback!.OnSuccess(); return; }
 
             var pkg = structure?.ActivityComponent?.PackageName
-                      ?? (this as Context)?.PackageName ?? "";
+                      ?? PackageName ?? "";
 
         // Hand the capture off to AutofillSaveActivity; on Android 9+ through the save callback's IntentSender
         var intent = new Intent(this, typeof(AutofillSaveActivity));
@@ -122,8 +122,6 @@ private static void ExtractSubmittedValues(AssistStructure.ViewNode node,
                                             ref string? username, ref string? password,
                                             ref string? webDomain, ref string? lastText)
 {
-    const int flagHasPassword = 128;       // InputType text-password variation
-
     if (webDomain == null && !string.IsNullOrEmpty(node.WebDomain))
     {
         var scheme = node.WebScheme;
@@ -137,9 +135,9 @@ private static void ExtractSubmittedValues(AssistStructure.ViewNode node,
     var isUsername = hints?.Any(h => h == "username" || h == "emailAddress") == true;
     // The variation is compared whole (mask 0xff0): password 0x80, visible password 0x90, web
     // password 0xe0; web e-mail (0xd0) and other variations merely share the 0x80 bit.
-    var variation = (int)node.InputType & 0xff0;
+    var variation = node.InputType & InputTypes.MaskVariation;
     var isMarkedInput = node.InputType != InputTypes.Null
-        && (variation == flagHasPassword || variation == 0x90 || variation == 0xe0);
+        && (variation == InputTypes.TextVariationPassword || variation == InputTypes.TextVariationVisiblePassword || variation == InputTypes.TextVariationWebPassword);
     var sp = CurrentText(node);
     if (!string.IsNullOrEmpty(sp))
     {
@@ -178,8 +176,6 @@ private static void AddSaveInfo(FillResponse.Builder builder, AutofillId? userFi
 // plus the last text field, and record the page's http(s) WebDomain if present.
 private static void CollectFields(AssistStructure.ViewNode node, ref AutofillId? userField, ref AutofillId? pwdField, ref AutofillId? textField, ref string? webDomain)
 {
-    const int flagHasPassword = 128;
-
     if (webDomain == null && !string.IsNullOrEmpty(node.WebDomain))
     {
         var scheme = node.WebScheme;
@@ -192,9 +188,9 @@ private static void CollectFields(AssistStructure.ViewNode node, ref AutofillId?
     var isPassword = hints?.Any(h => h == "password") == true;
     var isUsername = hints?.Any(h => h == "username" || h == "emailAddress") == true;
     // The whole variation is compared, as in ExtractSubmittedValues.
-    var variation = (int)node.InputType & 0xff0;
+    var variation = node.InputType & InputTypes.MaskVariation;
     var isMarkedInput = node.InputType != InputTypes.Null
-        && (variation == flagHasPassword || variation == 0x90 || variation == 0xe0);
+        && (variation == InputTypes.TextVariationPassword || variation == InputTypes.TextVariationVisiblePassword || variation == InputTypes.TextVariationWebPassword);
     var isText = node.AutofillType == AutofillType.Text;
 
     if (node.AutofillId != null)

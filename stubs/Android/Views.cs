@@ -5,7 +5,7 @@
 namespace Android.Text
 {
     [Flags]
-    public enum InputTypes { Null = 0, ClassText = 1, TextVariationPassword = 0x80 }
+    public enum InputTypes { Null = 0, ClassText = 1, TextVariationPassword = 0x80, TextVariationVisiblePassword = 0x90, TextVariationWebPassword = 0xe0, MaskVariation = 0xff0 }
 
     public sealed class TextChangedEventArgs : EventArgs { }
 }
